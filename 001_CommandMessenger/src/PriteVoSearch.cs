@@ -19,6 +19,12 @@ namespace CommandMessenger
         // We can search for more then one, so we need a list as a container
         private List<String> PortNames;
 
+        /// <summary>
+        /// Where the search request is sent; the broadcast address unless a run points it
+        /// elsewhere, such as 127.0.0.1 for a device on this machine.
+        /// </summary>
+        public static IPAddress SearchAddress { get; set; } = IPAddress.Broadcast;
+
         public PriteVoSearch()
             : this(System.Net.IPAddress.Any)
         {
@@ -38,7 +44,7 @@ namespace CommandMessenger
             Sec = new PriteVoComms.clsSEC();
 
             // Create udp send point to use in search
-            UdpRep = new IPEndPoint(IPAddress.Broadcast, 50001);
+            UdpRep = new IPEndPoint(SearchAddress, 50001);
 
         }
 
