@@ -120,10 +120,10 @@ namespace OpticalLaserControl
 		private void AttachCommandCallBacks()
 		{
 			this._cmdMessenger.Attach(new CmdMessenger.MessengerCallbackFunction(OnUnknownCommand));
-			this._cmdMessenger.Attach((int)LdCommand.ERROR, new CmdMessenger.MessengerCallbackFunction(OnError));
-			this._cmdMessenger.Attach((int)LdCommand.INFO, new CmdMessenger.MessengerCallbackFunction(OnInfo));
-			this._cmdMessenger.Attach((int)LdCommand.ARDLERR, new CmdMessenger.MessengerCallbackFunction(OnLaserError));
-			this._cmdMessenger.Attach((int)LdCommand.ACK, new CmdMessenger.MessengerCallbackFunction(OnAck));
+			this._cmdMessenger.Attach((int)Command.Error, new CmdMessenger.MessengerCallbackFunction(OnError));
+			this._cmdMessenger.Attach((int)Command.iInfo, new CmdMessenger.MessengerCallbackFunction(OnInfo));
+			this._cmdMessenger.Attach((int)Command.iLaserError, new CmdMessenger.MessengerCallbackFunction(OnLaserError));
+			this._cmdMessenger.Attach((int)Command.iError, new CmdMessenger.MessengerCallbackFunction(OnAck));
 		}
 
 		private void OnUnknownCommand(InputCommand arguments)
@@ -202,7 +202,7 @@ namespace OpticalLaserControl
 		public UInt32 GetVersion()
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.VERSION, (int)LdCommand.VERSION, this.Timeout);
+				new AsciiOutputCommand((int)Command.Version, (int)Command.Version, this.Timeout);
 			Logger.Log(LogType.User, "Command GetVersion set to " + Address, false);
 			InputCommand ic = _cmdMessenger.SendCommand(m);
 			if (ic != null) {
@@ -224,7 +224,7 @@ namespace OpticalLaserControl
 		public UInt16 GetSerialNum()
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.SERIAL, (int)LdCommand.SERIAL, this.Timeout);
+				new AsciiOutputCommand((int)Command.xGetSerialNum, (int)Command.xGetSerialNum, this.Timeout);
 			Logger.Log(LogType.User, "Command GetSerialNum set to " + Address, false);
 			InputCommand ic = _cmdMessenger.SendCommand(m);
 			UInt16 ret = 0;
@@ -267,7 +267,7 @@ namespace OpticalLaserControl
 		public LaserError LDDEnable(int stage, int idx, bool on)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.LDD, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oLDDEnable, (int)Command.iError, this.Timeout);
 			m.AddArgument(stage);
 			m.AddArgument(idx);
 			m.AddArgument(on);
@@ -289,7 +289,7 @@ namespace OpticalLaserControl
 		public LaserError SetAmps(int stage, int idx, float amps)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.AMPS, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oLDDSetAmps, (int)Command.iError, this.Timeout);
 			m.AddArgument(stage);
 			m.AddArgument(idx);
 			m.AddArgument(amps);
@@ -308,7 +308,7 @@ namespace OpticalLaserControl
 		public LaserError StageEnable(int idx, bool on)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.STG, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oStageEnable, (int)Command.iError, this.Timeout);
 			m.AddArgument(idx);
 			m.AddArgument(on);
 			Logger.Log(LogType.User,
@@ -326,7 +326,7 @@ namespace OpticalLaserControl
 		public LaserError QueueStageEnable(int idx, bool on)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.STAGE, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oQueueStageEnable, (int)Command.iError, this.Timeout);
 			m.AddArgument(idx);
 			m.AddArgument(on);
 			Logger.Log(LogType.User,
@@ -344,7 +344,7 @@ namespace OpticalLaserControl
 		public LaserError SetStagePowerPercent(int idx, float powerPercent, bool enable)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.STAGEPWR, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oStageSetPowerPercent, (int)Command.iError, this.Timeout);
 			m.AddArgument(idx);
 			// Percent is scaled to a 12-bit fraction of 4096 and truncated by the cast: 50% gives
 			// 2048, 100% gives 4096. Values above about 1599.97% overflow ushort, and negative
@@ -368,7 +368,7 @@ namespace OpticalLaserControl
 		public LaserError SetInterlock(bool set)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.INTERLOCK, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oSetInterlock, (int)Command.iError, this.Timeout);
 			m.AddArgument(set);
 			Logger.Log(LogType.User,
 				String.Format("Command SetInterlock sent to {0} with parameters: Set: {1}",
@@ -385,7 +385,7 @@ namespace OpticalLaserControl
 		public LaserError EnablePilot(bool on)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.PILOT_ENABLE, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oPilotEnable, (int)Command.iError, this.Timeout);
 			m.AddArgument(on);
 			Logger.Log(LogType.User,
 				String.Format("Command EnablePilot sent to {0} with parameters: On: {1}",
@@ -402,7 +402,7 @@ namespace OpticalLaserControl
 		public LaserError SetExtCtrlMode(bool on)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.LASER_ENABLE, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oSetExtMode, (int)Command.iError, this.Timeout);
 			m.AddArgument(on);
 			Logger.Log(LogType.User,
 				String.Format("Command SetExtCtrlMode sent to {0} with parameters: On: {1}",
@@ -419,7 +419,7 @@ namespace OpticalLaserControl
 		public LaserError EnableAPC(bool on)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.APC, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oAPCEnable, (int)Command.iError, this.Timeout);
 			m.AddArgument(on);
 			Logger.Log(LogType.User,
 				String.Format("Command EnableApc sent to {0} with parameters: On: {1}",
@@ -436,7 +436,7 @@ namespace OpticalLaserControl
 		public LaserError SensorClearError(int idx, UInt32 code)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.SEN_CLR, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oSensorClearError, (int)Command.iError, this.Timeout);
 			m.AddArgument(idx);
 			m.AddArgument(code);
 			Logger.Log(LogType.User,
@@ -454,7 +454,7 @@ namespace OpticalLaserControl
 		public LaserError SetAuxAnalogOut(float val)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.AOUT, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oSetAuxAnalogOut, (int)Command.iError, this.Timeout);
 			m.AddArgument(val);
 			Logger.Log(LogType.User,
 				String.Format("Command SetAuxAnalogOut sent to {0} with parameters: Value: {1}",
@@ -471,7 +471,7 @@ namespace OpticalLaserControl
 		public LaserError SetAuxPwmVals(bool on, UInt32 period, UInt16 duty)
 		{
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.PWM, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oSetAuxPwmOut, (int)Command.iError, this.Timeout);
 			m.AddArgument(on);
 			m.AddArgument(period);
 			m.AddArgument(duty);
@@ -495,7 +495,7 @@ namespace OpticalLaserControl
 			if ((this._firmwareVersion >> 16) < 0x0501)
 				throw new NotSupportedException("Cannot get ontime for laser with fimrware less than 5.1");
 
-			AsciiOutputCommand m = new AsciiOutputCommand((int)LdCommand.ONTIME, (int)LdCommand.ONTIME, this.Timeout);
+			AsciiOutputCommand m = new AsciiOutputCommand((int)Command.xGetSystemOnTime, (int)Command.xGetSystemOnTime, this.Timeout);
 			Logger.Log(LogType.User, "Command GetSystemOnTime sent to " + Address, false);
 
 			InputCommand ic = _cmdMessenger.SendCommand(m);
@@ -518,7 +518,7 @@ namespace OpticalLaserControl
 				throw new NotSupportedException("Cannot get ontime for laser with fimrware less than 5.1");
 
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.ADD_ONTIME, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oAddSystemOnTime, (int)Command.iError, this.Timeout);
 			m.AddArgument(toAdd);
 			Logger.Log(LogType.User,
 				String.Format("Command AddSystemOnTime sent to {0} with parameters: ToAdd: {1}",
@@ -537,7 +537,7 @@ namespace OpticalLaserControl
 			if ((this._firmwareVersion >> 16) < 0x0502)
 				throw new NotSupportedException("Cannot enable powerlock on a laser running firmware less than 5.2");
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.POWER_LOCK, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oSetPowerLock, (int)Command.iError, this.Timeout);
 			m.AddArgument(on);
 			Logger.Log(LogType.User,
 				String.Format("Command SetPowerLock sent to {0} with parameters: On: {1}",
@@ -556,7 +556,7 @@ namespace OpticalLaserControl
 			if ((this._firmwareVersion >> 16) < 0x0600)
 				throw new NotSupportedException("Cannot enable TPC on a laser running firmware less than 6.0");
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.TPC_ENABLE, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oSetTPCEnable, (int)Command.iError, this.Timeout);
 			m.AddArgument(on);
 			Logger.Log(LogType.User,
 				String.Format("Command SetTPCEnable sent to {0} with parameters: On: {1}",
@@ -575,7 +575,7 @@ namespace OpticalLaserControl
 			if ((this._firmwareVersion >> 16) < 0x0600)
 				throw new NotSupportedException("Cannot shutter TPC on a laser running firmware less than 6.0");
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.TPC_SHUTTER, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oTPCShutter, (int)Command.iError, this.Timeout);
 			Logger.Log(LogType.User,
 				String.Format("Command TPCShutter sent to {0}", this.Address), false);
 
@@ -596,7 +596,7 @@ namespace OpticalLaserControl
 
 			// Config mode must be entered with the magic number before the restart; each step
 			// returns the first non-OK error, leaving later steps unsent.
-			AsciiOutputCommand c = new AsciiOutputCommand((int)LdCommand.CONFIG_MODE, (int)LdCommand.ACK, this.Timeout);
+			AsciiOutputCommand c = new AsciiOutputCommand((int)Command.oConfigMode, (int)Command.iError, this.Timeout);
 			c.AddArgument(ConfigModeMagicNum);
 			c.AddArgument(true);
 			// SendCommand is dereferenced directly, so a missing reply surfaces as a
@@ -692,7 +692,7 @@ namespace OpticalLaserControl
 			PowerCorrectionFactors[] powers = new PowerCorrectionFactors[4096];
 			// Four extra seconds are allowed over the usual timeout because the whole 4096-entry
 			// table comes back in one reply.
-			BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.READ_POWERTBL, (int)LdCommand.READ_POWERTBL, this.Timeout + 4000);
+			BinaryOutputCommand c = new BinaryOutputCommand((int)Command.xReadPowerTableBinary, (int)Command.xReadPowerTableBinary, this.Timeout + 4000);
 			BinaryInputCommand bin = (BinaryInputCommand)_cmdMessenger.SendCommand(c);
 			int byte_count = bin.Bytes.Length;
 			// expected_size is only logged; it is not checked against the received byte count
@@ -710,7 +710,7 @@ namespace OpticalLaserControl
 
 		public int ReadCSVFile(Stream f)
 		{
-			BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.READ_FILE, (int)LdCommand.READ_FILE, this.Timeout + 4000);
+			BinaryOutputCommand c = new BinaryOutputCommand((int)Command.xReadCsvFileBinary, (int)Command.xReadCsvFileBinary, this.Timeout + 4000);
 			BinaryInputCommand bin = (BinaryInputCommand)_cmdMessenger.SendCommand(c);
 			// The whole reply is written at the stream's current position; the caller rewinds
 			// before comparing.
@@ -725,7 +725,7 @@ namespace OpticalLaserControl
 		{
 			// The restart must carry the same magic number as config mode. After an OK the port is
 			// closed, given a second to come back, and then reopened on the same address.
-			AsciiOutputCommand c = new AsciiOutputCommand((int)LdCommand.RESTART, (int)LdCommand.ACK, this.Timeout);
+			AsciiOutputCommand c = new AsciiOutputCommand((int)Command.oRestartMcu, (int)Command.iError, this.Timeout);
 			c.AddArgument(ConfigModeMagicNum);
 			Int16 res = _cmdMessenger.SendCommand(c).ReadInt16Arg();
 			LaserError le = (LaserError)res;
@@ -745,7 +745,7 @@ namespace OpticalLaserControl
 		public bool VerifyConfigID(UInt32 configID)
 		{
 			InputCommand ic = _cmdMessenger.SendCommand(
-				new AsciiOutputCommand((int)LdCommand.CONFIG_ID, (int)LdCommand.CONFIG_ID, this.Timeout));
+				new AsciiOutputCommand((int)Command.xGetConfigID, (int)Command.xGetConfigID, this.Timeout));
 
 			return ic != null && configID == ic.ReadUInt32Arg();
 		}
@@ -757,7 +757,7 @@ namespace OpticalLaserControl
 			LaserError le = LaserError.Other;
 
 			for (int i = 0; i < ChipVals.Count; i++) {
-				BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.CHIP, (int)LdCommand.ACK, this.Timeout);
+				BinaryOutputCommand c = new BinaryOutputCommand((int)Command.oConfigChip, (int)Command.iError, this.Timeout);
 				c.AddArgument(ChipVals[i]);
 				Int16 res = _cmdMessenger.SendCommand(c).ReadInt16Arg();
 				le = (LaserError)res;
@@ -768,7 +768,7 @@ namespace OpticalLaserControl
 			}
 			Logger.Log(LogType.Firmware, "Sent " + ChipVals.Count + " Chips to MCU.", false);
 
-			BinaryOutputCommand cmd = new BinaryOutputCommand((int)LdCommand.GLOB, (int)LdCommand.ACK, this.Timeout);
+			BinaryOutputCommand cmd = new BinaryOutputCommand((int)Command.oConfigGlobal, (int)Command.iError, this.Timeout);
 			// The globals struct sent must match the layout the firmware expects, chosen by the
 			// major and minor version: 6.0+, 5.2+, or the 5.0 layout otherwise.
 			uint majorVer = this._firmwareVersion >> 16;
@@ -789,7 +789,7 @@ namespace OpticalLaserControl
 			Logger.Log(LogType.Firmware, "Sent Global params to MCU.", false);
 
 			for (int i = 0; i < SensorVals.Count; i++) {
-				BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.SENSOR, (int)LdCommand.ACK, this.Timeout);
+				BinaryOutputCommand c = new BinaryOutputCommand((int)Command.oConfigSensor, (int)Command.iError, this.Timeout);
 				c.AddArgument(SensorVals[i]);
 				Int16 res = _cmdMessenger.SendCommand(c).ReadInt16Arg();
 				le = (LaserError)res;
@@ -801,7 +801,7 @@ namespace OpticalLaserControl
 			Logger.Log(LogType.Firmware, "Sent " + SensorVals.Count + " Sensors to MCU.", false);
 
 			for (int i = 0; i < LDDVals.Count; i++) {
-				BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.CONFIG_LDD, (int)LdCommand.ACK, this.Timeout);
+				BinaryOutputCommand c = new BinaryOutputCommand((int)Command.oConfigLDD, (int)Command.iError, this.Timeout);
 				c.AddArgument(LDDVals[i]);
 				Int16 res = _cmdMessenger.SendCommand(c).ReadInt16Arg();
 				le = (LaserError)res;
@@ -819,7 +819,7 @@ namespace OpticalLaserControl
 			int ItemsPerBlock = MaxDataBlockSize / PowerTableItemSize;
 			int numChunks = 4096 / ItemsPerBlock;
 			for (int i = 0; i < numChunks; i++) {
-				BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.POWERTBL, (int)LdCommand.ACK, this.Timeout);
+				BinaryOutputCommand c = new BinaryOutputCommand((int)Command.oConfigPowerTableBinary, (int)Command.iError, this.Timeout);
 				for (int j = 0; j < ItemsPerBlock; j++) {
 					c.AddArgument(CorrectionTable[i * ItemsPerBlock + j]);
 				}
@@ -841,7 +841,7 @@ namespace OpticalLaserControl
 			CsvFile.Position = 0;
 			while ((count = CsvFile.Read(dataBlock, 0, MaxDataBlockSize)) > 0)
 			{
-				BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.FILE, (int)LdCommand.ACK, this.Timeout);
+				BinaryOutputCommand c = new BinaryOutputCommand((int)Command.oConfigCsvFileBinary, (int)Command.iError, this.Timeout);
 				c.AddArgument(dataBlock, count);
 				Int16 res = _cmdMessenger.SendCommand(c).ReadInt16Arg();
 				le = (LaserError)res;
@@ -854,7 +854,7 @@ namespace OpticalLaserControl
 			Logger.Log(LogType.Firmware, "Sent CSV file to MCU in " + j_chunks + " " + MaxDataBlockSize + "-byte chunks.", false);
 
 			// Leaving config mode with false is what commits the uploaded values to EEPROM.
-			AsciiOutputCommand d = new AsciiOutputCommand((int)LdCommand.CONFIG_MODE, (int)LdCommand.ACK, this.Timeout);
+			AsciiOutputCommand d = new AsciiOutputCommand((int)Command.oConfigMode, (int)Command.iError, this.Timeout);
 			d.AddArgument(ConfigModeMagicNum);
 			d.AddArgument(false);
 			Int16 resp3 = _cmdMessenger.SendCommand(d).ReadInt16Arg();
@@ -872,7 +872,7 @@ namespace OpticalLaserControl
 			if ((this._firmwareVersion >> 16) < 0x0600)
 				throw new NotSupportedException("Cannot SetTPCField on laser running firmware less than 6.0");
 			AsciiOutputCommand m =
-				new AsciiOutputCommand((int)LdCommand.TPC_FIELD_SET, (int)LdCommand.ACK, this.Timeout);
+				new AsciiOutputCommand((int)Command.oSetTPCField, (int)Command.iError, this.Timeout);
 			m.AddArgument(field);
 			m.AddArgument(value);
 			Logger.Log(LogType.User,
@@ -899,7 +899,7 @@ namespace OpticalLaserControl
 				throw new NotSupportedException("Cannot GetTPCField on laser running firmware less than 6.0");
 			try {
 				AsciiOutputCommand m =
-					new AsciiOutputCommand((int)LdCommand.TPC_FIELD_GET, (int)LdCommand.TPC_FIELD_GET, this.Timeout);
+					new AsciiOutputCommand((int)Command.xGetTPCField, (int)Command.xGetTPCField, this.Timeout);
 				m.AddArgument(field);
 				ret = this._cmdMessenger.SendCommand(m).ReadUInt16Arg();
 			} catch(Exception ex) when (ex is TimeoutException || ex is IOException) {
@@ -920,7 +920,7 @@ namespace OpticalLaserControl
 			GState gstate = new GState();
 			try {
 				BinaryInputCommand gs = (BinaryInputCommand)_cmdMessenger.SendCommand(
-					new BinaryOutputCommand((int)LdCommand.GSTAT, (int)LdCommand.GSTAT, this.Timeout));
+					new BinaryOutputCommand((int)Command.xGetGlobalStateBinary, (int)Command.xGetGlobalStateBinary, this.Timeout));
 				uint majorVer = this._firmwareVersion >> 16;
 				if (majorVer >= 0x0600) {
 					gstate = new GState(gs.ReadArg<GStateBin6_0>());
@@ -950,7 +950,7 @@ namespace OpticalLaserControl
 		public LDD_State GetLDDState(int stage, int idx, bool retry = true)
 		{
 			LDD_StateBin d = new LDD_StateBin();
-			BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.LSTAT, (int)LdCommand.LSTAT, this.Timeout);
+			BinaryOutputCommand c = new BinaryOutputCommand((int)Command.xGetLDDStateBinary, (int)Command.xGetLDDStateBinary, this.Timeout);
 			c.AddArgument((byte)stage);
 			c.AddArgument((byte)idx);
 			try {
@@ -973,7 +973,7 @@ namespace OpticalLaserControl
 		public Stage_State GetStageState(int idx, bool retry = true)
 		{
 			Stage_StateBin d = new Stage_StateBin();
-			BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.SSTAT, (int)LdCommand.SSTAT, this.Timeout);
+			BinaryOutputCommand c = new BinaryOutputCommand((int)Command.xGetStageStateBinary, (int)Command.xGetStageStateBinary, this.Timeout);
 			c.AddArgument((byte)idx);
 			try {
 				d = ((BinaryInputCommand)_cmdMessenger.SendCommand(c)).ReadArg<Stage_StateBin>();
@@ -1002,7 +1002,7 @@ namespace OpticalLaserControl
 		{
 			Sensor_StateBin d = new Sensor_StateBin();
 			try {
-				BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.PSTAT, (int)LdCommand.PSTAT, this.Timeout);
+				BinaryOutputCommand c = new BinaryOutputCommand((int)Command.xGetSensorStateBinary, (int)Command.xGetSensorStateBinary, this.Timeout);
 				c.AddArgument((byte)idx);
 				d = ((BinaryInputCommand)_cmdMessenger.SendCommand(c)).ReadArg<Sensor_StateBin>();
 				CommsErrorCount = 0;
@@ -1031,7 +1031,7 @@ namespace OpticalLaserControl
 				return "Cannot GetErrorLog on laser running firmware less than 6.0.3";
 			ErrorLogBin d = new ErrorLogBin();
 			try {
-				BinaryOutputCommand c = new BinaryOutputCommand((int)LdCommand.LOG, (int)LdCommand.LOG, this.Timeout);
+				BinaryOutputCommand c = new BinaryOutputCommand((int)Command.xReadErrorLogBinary, (int)Command.xReadErrorLogBinary, this.Timeout);
 				d = ((BinaryInputCommand)_cmdMessenger.SendCommand(c)).ReadArg<ErrorLogBin>();
 				CommsErrorCount = 0;
 			} catch (Exception ex) when (ex is TimeoutException || ex is IOException) {

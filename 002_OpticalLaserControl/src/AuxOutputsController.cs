@@ -157,7 +157,7 @@ namespace OpticalLaserControl
 
                 // The setpoint is stored only after the driver accepts it, so a failure keeps the
                 // previous value.
-                if(les == LaserError.None)
+                if(les == LaserError.OK)
                 {
                     _analogSetPoint = value;
                     OnPropertyChanged("AnalogSetPoint");
@@ -431,7 +431,7 @@ namespace OpticalLaserControl
             {
                 les = LaserError.NoComm;
             }
-            if(les != LaserError.None)
+            if(les != LaserError.OK)
             {
                 Logger.LogLaserError(les, SerialNumber, "Error Setting PWM values");
                 AuxOutputError?.Invoke(this, new LaserErrorEventArgs(

@@ -50,12 +50,13 @@ public enum Command
 
 
     xGetConfigID = 20,
+    Error = 21,         // Debug text from the firmware, read by OnError
     oConfigMode = 22,
 
 
     /// <summary>
-    /// Continues after oConfigMode, so this is 23 and the list runs up to oTPCShutter at 35. It
-    /// must stay below FirstBinCmd.
+    /// Continues after oConfigMode, so this is 23 and the list runs up to logAndLogStartFirmUpdate
+    /// at 36. It must stay below FirstBinCmd.
     /// </summary>
     oQueueStageEnable,
     oSensorClearError,
@@ -70,6 +71,7 @@ public enum Command
     xGetTPCField,
     oSetTPCEnable,
     oTPCShutter,
+    logAndLogStartFirmUpdate,   // Starts a network firmware update; takes the ushort port
 
 
     /// <summary>

@@ -238,7 +238,7 @@ namespace OpticalLaserControl
                 ChipType chipType = (ChipType)chip.Type;
                 // Chips that are not GPIO expanders get GPIO_ChipIdx 0xFF. Any other chip must
                 // point at a chip defined earlier in the list.
-                if (chipType == ChipType.Arduino_ADC || chipType >= ChipType.GPIO_TYPES) //Set GPIO index for non-gpio chips
+                if (chipType == ChipType.ADCType_Arduino || chipType >= ChipType.GPIO_TYPES) //Set GPIO index for non-gpio chips
                 {
                     chip.GPIO_ChipIdx = 0xFF;
                 }
@@ -252,7 +252,7 @@ namespace OpticalLaserControl
                 // Arduino ADC and the GPIO_TYPES marker have no select pin. I2C chips skip the pin
                 // limit, and all others allow pins up to 54 even though the message says less than
                 // 54.
-                if (chipType == ChipType.Arduino_ADC || chipType == ChipType.GPIO_TYPES) //Set Pin 0xFF for Arduino ADC and GPIO TYPES
+                if (chipType == ChipType.ADCType_Arduino || chipType == ChipType.GPIO_TYPES) //Set Pin 0xFF for Arduino ADC and GPIO TYPES
                 {
                     chip.DOpin_SS = 0xFF;
                 }
@@ -394,7 +394,7 @@ namespace OpticalLaserControl
                         break;
                 }
 
-                if (sensorCV.Type == (byte)SensorType.PowerKnob && _chipValues[sensorCV.SensorADC.ChipIdx].Type == (byte)ChipType.Arduino_ADC) //Powerknob must use SPI ADC
+                if (sensorCV.Type == (byte)SensorType.PowerKnob && _chipValues[sensorCV.SensorADC.ChipIdx].Type == (byte)ChipType.ADCType_Arduino) //Powerknob must use SPI ADC
                 {
                     throw new ArgumentException("Invalid Chip for Powerknob: Arduino ADC is disallowed");
                 }
@@ -520,7 +520,7 @@ namespace OpticalLaserControl
                 {
                     throw new ArgumentException("DAC Amp channel for LDD " + val.Name + " is our of bound! Expected 15 or less");
                 }
-                else if(_chipValues[lddCV.DAC_Amps.ChipIdx].Type < (byte)ChipType.TYPE_DAC)
+                else if(_chipValues[lddCV.DAC_Amps.ChipIdx].Type < (byte)ChipType.DAC_TYPES)
                 {
                     throw new ArgumentException("Invalid chip type for DAC Amp for LDD " + val.Name); //Verify chip type for DAC
                 }
@@ -536,7 +536,7 @@ namespace OpticalLaserControl
                 {
                     throw new ArgumentException("DAC loopback channel for LDD " + val.Name + " is our of bound! Expected 15 or less");
                 }
-                else if(_chipValues[lddCV.ADC_DACLoopback.ChipIdx].Type >= (byte)ChipType.TYPE_DAC)
+                else if(_chipValues[lddCV.ADC_DACLoopback.ChipIdx].Type >= (byte)ChipType.DAC_TYPES)
                 {
                     throw new ArgumentException("Invalid chip type for DAC loopback for LDD " + val.Name); //Verify Chip type for ADC loopback
                 }

@@ -403,7 +403,7 @@ namespace OpticalLaserControl
 				ushort firmPort = 45965;
 				var logAndLog = new ArduinoController(this, 1000);
 				logAndLog.Connect(Port);
-				var msg = new CommandMessenger.AsciiOutputCommand((int)Command.logAndLogStartFirmUpdate, (int)StatusCmds.Ack, 1000);
+				var msg = new CommandMessenger.AsciiOutputCommand((int)Command.logAndLogStartFirmUpdate, (int)Command.iError, 1000);
 				msg.AddArgument(firmPort);
 
 				if (logAndLog.GetCmdMsg().SendCommand(msg).ReadInt16Arg() != 0)
@@ -558,7 +558,7 @@ namespace OpticalLaserControl
 
 				// Check if configuration is already saved in instrument
 				err = data.VerifyCRC(CsvFileName);
-				if (err == LaserError.NoError)  // Verify CRC succeeded, configuration data already saved
+				if (err == LaserError.OK)  // Verify CRC succeeded, configuration data already saved
 				{
 					MessageBoxResult r;
 					r = MuiMessageBox.Show("The configuration file matches the Laser Controller configuration.\nWriting configuration to the Laser Controller is not necessary.\nWould you like to proceed anyway?", "Fabrikam Photonics", MessageBoxButton.YesNoCancel, MuiMessageBoxImage.Information);
@@ -596,7 +596,7 @@ namespace OpticalLaserControl
 					+ Environment.NewLine + ex.TargetSite + ": " + Environment.NewLine + ex.GetType() + ": " + Environment.NewLine + ex.Message, MuiMessageBoxPreset.Error);
 			}
 			Arduino.Disconnect();
-			if (err == LaserError.NoError)
+			if (err == LaserError.OK)
 			{
 				MuiMessageBox.Show("Laser Controller has been initialized successfully.", MuiMessageBoxPreset.Acknowledge);
 				return UpdateResult.Succeeded;

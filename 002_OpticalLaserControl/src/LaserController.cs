@@ -977,7 +977,7 @@ namespace OpticalLaserControl
             GState newState;
             try
             {
-                // updateRequested=true to force this lock-step.
+                // retry=true: a timeout or IO error is retried once before it is thrown.
                 newState = _arduino.GetGlobalState(true);
             }
             catch (TimeoutException)
@@ -1030,7 +1030,7 @@ namespace OpticalLaserControl
             {
                 // When the interlock input reads true, the latched Interlock error is shown as
                 // off; otherwise it is shown as an external interlock.
-                InterlockStatus = newState.Interlock ? InterlockStatus.Off : InterlockStatus.External;
+                InterlockStatus = newState.Interlock ? InterlockStatus.Off : InterlockStatus.Hardware;
                 InterlockActive = true;
             }
             else
@@ -1092,7 +1092,7 @@ namespace OpticalLaserControl
                     _data.PyrometerSensor.DoUpdate();
                     float pyro = Data.PyrometerSensor.Value;
 
-                    var el = _arduino.GetStageState(Data.GetFinalStage().Index, updateRequested: true);
+                    var el = _arduino.GetStageState(Data.GetFinalStage().Index, retry: true);
                     // The graph is plotted against wall-clock minutes:seconds.milliseconds,
                     // together with the final stage's power percent.
                     ttgw?.Graph(DateTime.Now.ToString("mm:ss.fff"), pyro, el.PowerPercent);

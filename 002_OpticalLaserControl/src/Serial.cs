@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Management;
 using CommandMessenger;
-using CommandMessenger.Queue;
-using CommandMessenger.Port;
 using OxyPlot;
 using OxyPlot.Series;
 using OxyPlot.Axes;

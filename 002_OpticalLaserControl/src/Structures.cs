@@ -36,6 +36,7 @@ namespace OpticalLaserControl
         GPIO_TYPES = 16,
         GPIOType_Arduino = GPIO_TYPES,
         GPIOType_I2C,
+        GPIOType_DRDY_Low = 18,
         GPIOType_MCP23017 = 19,
     }
 

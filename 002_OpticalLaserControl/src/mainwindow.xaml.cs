@@ -186,8 +186,7 @@ namespace OpticalLaserControl
 
         void SaveSettings() {
             try {
-                // The file is overwritten each time. Any failure, such as a missing TORMEREN
-                // folder, is logged and dropped.
+                // The file is overwritten each time. Any failure is logged and dropped.
                 using (var writer = new StreamWriter(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TORMEREN", "Settings.xml"))) {
                     var serializer = new XmlSerializer(typeof(SettingsData));
                     serializer.Serialize(writer, Settings);
