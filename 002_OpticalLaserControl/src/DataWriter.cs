@@ -146,8 +146,8 @@ namespace OpticalLaserControl
                 Sensor_CVs[PowerSensorIndex] = p;
             }
 
-            // The config ID is a checksum of the file path string, not of the file contents.
-            myGlobals.ConfigID = CRC32.Compute(CsvFileName);
+            // The config ID is a checksum of the file contents; Data.VerifyCRC computes it the same way.
+            myGlobals.ConfigID = CRC32.Compute(File.ReadAllText(CsvFileName));
             Logger.Log(LogType.Firmware, "Sending new Config to Laser Controller");
 
             // How we send the stream depends on the version -> go down to the base and send it out
