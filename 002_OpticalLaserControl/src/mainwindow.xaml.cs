@@ -316,7 +316,7 @@ namespace OpticalLaserControl
 
         private void EmergencyStopItem_Click(object sender, RoutedEventArgs e) {
             Settings.EStopActive = !Settings.EStopActive;
-            OnPropertyChanged("Settings.EStopActive");
+            OnPropertyChanged("Settings");
         }
 
         private void FirmwareUpdateClk(object sender, RoutedEventArgs e) {
@@ -422,7 +422,7 @@ namespace OpticalLaserControl
                 // stopKeyWindow is non-null only while this dialog is open; Window_KeyDown reads
                 // it to let the key through.
                 Settings.EStopKey = stopKeyWindow.Key;
-                OnPropertyChanged("Settings.EStopKey");
+                OnPropertyChanged("Settings");
             }
 
             stopKeyWindow = null;
@@ -469,6 +469,10 @@ namespace OpticalLaserControl
         private void DetailViewButton(object sender, RoutedEventArgs e) {
             var buttonIndex = Int32.Parse((sender as Button).Uid);
             var controller = (sender as FrameworkElement).DataContext as ControllerBase;
+            // A group has no details of its own.
+            if (!(controller is LaserController)) {
+                return;
+            }
             // Pressing the button of the laser already shown closes the panel. Another laser's
             // button switches to that laser, and with the panel closed the button opens it.
             if (buttonIndex == DetailsIndex && DetailsVisible) {
