@@ -35,6 +35,8 @@ namespace OpticalLaserControl
 		/// </summary>
 		public UInt16 SerialNum { get; private set; }
 
+		public uint FirmwareVersion => _firmwareVersion;
+
 		/// <summary>
 		/// Whether this controller is connected to an Arduino at the specified port
 		/// </summary>
