@@ -40,17 +40,7 @@ namespace OpticalLaserControl
             get => _lddEnabled;
             set
             {
-                LaserError err;
-                try
-                {
-                    err = _arduino.LDDEnable(Stage, _indexInStage, value);
-                }
-                catch (TimeoutException)
-                {
-                    err = LaserError.NoComm;
-                }
-
-                if (Succeeded(err, value ? "enable" : "disable"))
+                if (Send(() => _arduino.LDDEnable(Stage, _indexInStage, value), value ? "enable" : "disable"))
                 {
                     _lddEnabled = value;
                 }
@@ -67,17 +57,7 @@ namespace OpticalLaserControl
             get => _setPoint;
             set
             {
-                LaserError err;
-                try
-                {
-                    err = _arduino.SetAmps(Stage, _indexInStage, value);
-                }
-                catch (TimeoutException)
-                {
-                    err = LaserError.NoComm;
-                }
-
-                if (Succeeded(err, $"set {value} A"))
+                if (Send(() => _arduino.SetAmps(Stage, _indexInStage, value), $"set {value} A"))
                 {
                     _setPoint = value;
                 }
@@ -118,8 +98,18 @@ namespace OpticalLaserControl
             }
         }
 
-        private bool Succeeded(LaserError err, string action)
+        private bool Send(Func<LaserError> command, string action)
         {
+            LaserError err;
+            try
+            {
+                err = command();
+            }
+            catch (TimeoutException)
+            {
+                err = LaserError.NoComm;
+            }
+
             if (err == LaserError.OK)
             {
                 Logger.Log(LogType.User, $"[{_serialNumber}] LDD {LddName}: {action} succeeded");
