@@ -1110,7 +1110,7 @@ namespace OpticalLaserControl
 
         public void OnComponentError(object sender, LaserErrorEventArgs args)
         {
-            LaserErrored?.Invoke(sender, args);
+            LaserErrored?.Invoke(this, args);
         }
 
         #endregion
