@@ -12,6 +12,37 @@ namespace OpticalLaserControl
         public void AddController(LaserController controller)
         {
             ChildControllers.Add(controller);
+            controller.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(LaserEnabled))
+                {
+                    OnPropertyChanged(nameof(LaserEnabled));
+                }
+                else if (e.PropertyName == nameof(InterlockStatus))
+                {
+                    UpdateInterlockStatus();
+                }
+            };
+            UpdateInterlockStatus();
+        }
+
+        /// <summary>
+        /// Hardware when any laser shows Hardware, else Software when any shows Software, else Off.
+        /// </summary>
+        private void UpdateInterlockStatus()
+        {
+            if (ChildControllers.Any(c => c.InterlockStatus == InterlockStatus.Hardware))
+            {
+                InterlockStatus = InterlockStatus.Hardware;
+            }
+            else if (ChildControllers.Any(c => c.InterlockStatus == InterlockStatus.Software))
+            {
+                InterlockStatus = InterlockStatus.Software;
+            }
+            else
+            {
+                InterlockStatus = InterlockStatus.Off;
+            }
         }
 
         /// <summary>

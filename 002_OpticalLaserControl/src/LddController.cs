@@ -83,10 +83,18 @@ namespace OpticalLaserControl
                 return;
             }
 
-            _lddEnabled = state.IsEnabled;
-            _setPoint = state.AmpsVal;
-            OnPropertyChanged(nameof(LddEnabled));
-            OnPropertyChanged(nameof(SetPoint));
+            // Only a changed value is raised, so a set point being typed is not overwritten.
+            if (_lddEnabled != state.IsEnabled)
+            {
+                _lddEnabled = state.IsEnabled;
+                OnPropertyChanged(nameof(LddEnabled));
+            }
+
+            if (_setPoint != state.AmpsVal)
+            {
+                _setPoint = state.AmpsVal;
+                OnPropertyChanged(nameof(SetPoint));
+            }
 
             if (state.Error != _error)
             {
