@@ -92,8 +92,9 @@ namespace Tests
                 var attached = new ManualResetEvent(false);
                 var fallback = new ManualResetEvent(false);
                 int bytesEvents = 0;
+                InputCommand received = null;
                 messenger.BytesReceived += (s, e) => Interlocked.Increment(ref bytesEvents);
-                messenger.Attach(6, cmd => attached.Set());
+                messenger.Attach(6, cmd => { received = cmd; attached.Set(); });
                 messenger.Attach(cmd => { if (cmd.CommandId == 9) fallback.Set(); });
 
                 messenger.SendCommandAscii(6);
@@ -102,6 +103,8 @@ namespace Tests
                 Assert.True(attached.WaitOne(1000));
                 Assert.True(fallback.WaitOne(1000));
                 Assert.Equal(2, bytesEvents);
+                // "6" and the separator, with no arguments: the id is not read as one.
+                Assert.Throws<IndexOutOfRangeException>(() => received.ReadInt32Arg());
             }
             finally
             {
@@ -117,6 +120,32 @@ namespace Tests
             {
                 // The echo answers with id 5, never with the 4 this command waits for.
                 Assert.Throws<TimeoutException>(() => messenger.SendCommand(new AsciiOutputCommand(5, 4, 200)));
+            }
+            finally
+            {
+                messenger.StopListening();
+            }
+        }
+
+        [Fact]
+        public void FailedWriteLeavesNoWaitForLaterReplies()
+        {
+            var messenger = new CmdMessenger();
+            Assert.Throws<TimeoutException>(() => messenger.SendCommand(new AsciiOutputCommand(6, 6, 200)));
+            Assert.Throws<TimeoutException>(() => messenger.SendCommand(new BinaryOutputCommand(140, 140, 200)));
+            Assert.True(messenger.StartListening(Device.Address, 115200));
+            try
+            {
+                var ascii = new ManualResetEvent(false);
+                var binary = new ManualResetEvent(false);
+                messenger.Attach(6, cmd => ascii.Set());
+                messenger.Attach(140, cmd => binary.Set());
+
+                messenger.SendCommandAscii(6);
+                messenger.SendCommandBinary(140);
+
+                Assert.True(ascii.WaitOne(1000));
+                Assert.True(binary.WaitOne(1000));
             }
             finally
             {

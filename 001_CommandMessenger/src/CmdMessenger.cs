@@ -182,6 +182,10 @@ namespace CommandMessenger
                 // surface as a TimeoutException, the same type a missed reply produces.
                 if (cmd.ReqAck)
                 {
+                    lock (_WaitForCmdList)
+                    {
+                        _WaitForCmdList.Remove(blockingWaitCmd);
+                    }
                     throw new TimeoutException("Failed to write the command to the serial port.");
                 }
             }
@@ -215,6 +219,10 @@ namespace CommandMessenger
             {
                 if (cmd.ReqAck)
                 {
+                    lock (_WaitForCmdList)
+                    {
+                        _WaitForCmdList.Remove(blockingWaitCmd);
+                    }
                     throw new TimeoutException("Failed to write to the serial port.");
                 }
             }

@@ -114,7 +114,7 @@ namespace CommandMessenger
             // rules for T rather than any fixed wire format.
             int size = Marshal.SizeOf(inVal);
             IntPtr inPtr = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr(inVal, inPtr, true);
+            Marshal.StructureToPtr(inVal, inPtr, false);
             var inArray = new byte[size];
             Marshal.Copy(inPtr, inArray, 0, size);
             Marshal.FreeHGlobal(inPtr);

@@ -71,10 +71,12 @@ namespace CommandMessenger
             SckUDP.SendTo(sendData, UdpRep);
 
             // we wait the whole search time while the replies arrive
-            EventWaitHandle waitHandle = new AutoResetEvent(false);
-            // The event is never set, so this always waits the full searchTimeMs while DataArrival
-            // fills PortNames.
-            waitHandle.WaitOne(searchTimeMs);
+            using (EventWaitHandle waitHandle = new AutoResetEvent(false))
+            {
+                // The event is never set, so this always waits the full searchTimeMs while
+                // DataArrival fills PortNames.
+                waitHandle.WaitOne(searchTimeMs);
+            }
 
 
             // Snapshot of the replies seen so far; replies arriving after this are not returned by

@@ -89,6 +89,7 @@ namespace CommandMessenger
             {
                 Trace.WriteLine(string.Format("SerialPortManager.Open failed: {0}: {1}", ex.GetType(), ex.Message));
             }
+            Close();
             return false;
         }
 
@@ -266,6 +267,7 @@ namespace CommandMessenger
                         }
                         else if (inChar == CommandSeparator)
                         {
+                            _Buffer = "";
                             InvokeNewCommandReceived(false);
                         }
                         _Buffer = "";
