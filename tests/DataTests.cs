@@ -96,6 +96,8 @@ namespace Tests
             Assert.Equal(2, data.PyrometerSensorIdx);
             Assert.True(data.PilotLaserAvailable);
             Assert.Null(data.AuxOutputs);
+            // A line before the first section header belongs to no section.
+            Assert.Equal(LaserError.OK, new Data(null).ReadControllerValues(new MemoryStream(Encoding.ASCII.GetBytes("Laser configuration\n" + Csv))));
         }
 
         [Theory]

@@ -505,9 +505,9 @@ namespace OpticalLaserControl
 			if (ic != null) {
 				ret = ic.ReadUInt32Arg();
 			}
-			// UInt16.MaxValue is treated as a no-answer marker even though a 32-bit value is read,
-			// and leftover arguments mean the reply did not have the expected shape.
-			if (ic == null || ((AsciiInputCommand)ic).Available() || ret == UInt16.MaxValue) {
+			// UInt32.MaxValue is treated as a no-answer marker, and leftover arguments mean the
+			// reply did not have the expected shape.
+			if (ic == null || ((AsciiInputCommand)ic).Available() || ret == UInt32.MaxValue) {
 				// No return value
 				throw new FormatException("Invalid response to GetSystemOnTime command");
 			}
@@ -601,9 +601,12 @@ namespace OpticalLaserControl
 			AsciiOutputCommand c = new AsciiOutputCommand((int)Command.oConfigMode, (int)Command.iError, this.Timeout);
 			c.AddArgument(ConfigModeMagicNum);
 			c.AddArgument(true);
-			// SendCommand is dereferenced directly, so a missing reply surfaces as a
-			// NullReferenceException rather than NoComm.
-			Int16 res = _cmdMessenger.SendCommand(c).ReadInt16Arg();
+			Int16 res;
+			try {
+				res = _cmdMessenger.SendCommand(c).ReadInt16Arg();
+			} catch (TimeoutException) {
+				return LaserError.NoComm;
+			}
 			le = (LaserError)res;
 			if (res != (int)LaserError.OK) {
 				return le;
@@ -644,7 +647,7 @@ namespace OpticalLaserControl
 				// instead; verification works the same either way.
 				tempcsv = new FileStream(path, FileMode.Create, FileAccess.ReadWrite);
 			}
-			catch (UnauthorizedAccessException) {
+			catch (Exception ex) when (ex is UnauthorizedAccessException || ex is DirectoryNotFoundException) {
 				tempcsv = new MemoryStream();
 			}
 			int count = ReadCSVFile(tempcsv);
@@ -659,12 +662,10 @@ namespace OpticalLaserControl
 				b = CsvFile.ReadByte();
 			}
 			while((a == b) && (a != -1) && (b != -1));
+			tempcsv.Close();
 			if(a != b) {
-				// Throwing here skips tempcsv.Close, so the file handle stays open until it is
-				// finalized.
 				throw new System.IO.IOException("CSV file write verify failed.");
 			}
-			tempcsv.Close();
 			Logger.Log(LogType.Firmware, "CSV data verified OK.", false);
 
 			PowerCorrectionFactors[] correctionCheck = ReadPowerTable();
@@ -894,7 +895,7 @@ namespace OpticalLaserControl
 			return this.SetTPCField((byte)tf, value);
 		}
 
-		public UInt16 GetTPCField(byte field)
+		public UInt16 GetTPCField(byte field, bool retry = true)
 		{
 			UInt16 ret = 0;
 			if ((this._firmwareVersion >> 16) < 0x0600)
@@ -906,8 +907,9 @@ namespace OpticalLaserControl
 				ret = this._cmdMessenger.SendCommand(m).ReadUInt16Arg();
 			} catch(Exception ex) when (ex is TimeoutException || ex is IOException) {
 				Logger.Log(LogType.Firmware, String.Format("Failed to read TPC Field {0}", field), true);
-				if(!HandleCommsError())
+				if(!retry || !HandleCommsError())
 					throw;
+				return GetTPCField(field, false);
 			}
 			return ret;
 		}
@@ -1025,11 +1027,10 @@ namespace OpticalLaserControl
 			return res;
 		}
 
-		public string GetErrorLog()
+		public string GetErrorLog(bool retry = true)
 		{
-			// The version is 0xMMMmBBBB, so shifting by 8 keeps major, minor and the top byte of
-			// the build. 6.0.3 is compared in that same layout, (6 << 16) | 3.
-			if ((this._firmwareVersion >> 8) < ((6u << 16) | (0 << 8) | 3))
+			// The version is 0xMMMmBBBB, so 6.0.3 is compared in that same layout.
+			if (this._firmwareVersion < ((6u << 24) | (0 << 16) | 3))
 				return "Cannot GetErrorLog on laser running firmware less than 6.0.3";
 			ErrorLogBin d = new ErrorLogBin();
 			try {
@@ -1038,11 +1039,10 @@ namespace OpticalLaserControl
 				CommsErrorCount = 0;
 			} catch (Exception ex) when (ex is TimeoutException || ex is IOException) {
 				Logger.Log(LogType.Firmware, "Failed to GetErrorLog(): " + ex.Message, true);
-				// If the reconnect succeeds, the error is swallowed and the log is built from an
-				// empty ErrorLogBin.
-				if(!HandleCommsError()) {
+				if(!retry || !HandleCommsError()) {
 					throw;
 				}
+				return GetErrorLog(false);
 			}
 
 			ErrorLogList list = new ErrorLogList(d);

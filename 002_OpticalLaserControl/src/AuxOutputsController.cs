@@ -138,10 +138,11 @@ namespace OpticalLaserControl
             get { return _analogSetPoint; }
             set
             {
-                // Exceeding AnalogMax only logs, and the value is still sent to the driver.
+                // A value above AnalogMax is logged and neither sent to the driver nor stored.
                 if(value > AnalogMax)
                 {
                     Logger.Log(LogType.User, $"[{SerialNumber}] Attemped to set analog amps too high!");
+                    return;
                 }
                 LaserError les;
                 try

@@ -113,7 +113,6 @@ namespace OpticalLaserControl
             + $"\nDIPin_Interlock: {DIPin_Interlock}"
             + $"\nStageOnWaitTime: {StageOnWaitTime}"
             + $"\nStageOffWaitTime: {StageOffWaitTime}"
-            + $"\nStageOnWaitTime: {StageOnWaitTime}"
             + $"\nCommErrorDelay: {CommErrorDelay}"
             + $"\nDAC_BadRange: {DAC_BadRange}"
             + $"\nADC_DeadBand: {ADC_DeadBand}"

@@ -135,7 +135,7 @@ namespace OpticalLaserControl
                         // Lines before the first header are kept in the lines list but belong to
                         // no section. When the file starts with a header, there is no previous
                         // section to close.
-                        if (counter != 1) //Don't end the work if we're on the first line
+                        if (work.Name != null) //Don't end the work if no section has begun
                         {
                             work.End = counter - 2;
                             parsed.Add(work);
@@ -155,10 +155,12 @@ namespace OpticalLaserControl
                     lines.Add(line);  
                     ++counter;
                 }
-                // This runs even when no header was found, adding an unnamed section whose later
-                // lookup in _sectionData throws KeyNotFoundException.
-                work.End = counter - 2; //End the last section
-                parsed.Add(work);
+                // With no header found there is no section to end.
+                if (work.Name != null)
+                {
+                    work.End = counter - 2; //End the last section
+                    parsed.Add(work);
+                }
             }
 
             foreach (Section s in parsed)
@@ -387,7 +389,8 @@ namespace OpticalLaserControl
                     // 2000, which is within the 0-4095 limit.
                     default:
                         //+.5 forces rounding vs. truncation for arduino compatability
-                        if ((ushort)((sensorCV.Threshold - sensorCV.RawToValConvert.B) / sensorCV.RawToValConvert.M +.5) > 4095) //Check that Threshold doesn't convert to a value that the ADC can't hit
+                        double rawThreshold = (sensorCV.Threshold - sensorCV.RawToValConvert.B) / sensorCV.RawToValConvert.M +.5;
+                        if (rawThreshold < 0 || rawThreshold >= 4096) //Check that Threshold doesn't convert to a value that the ADC can't hit
                         {
                             throw new ArgumentException("Invalid Threshold for sensor " + val.Name + ": Converted value is out of range");
                         }
@@ -552,7 +555,7 @@ namespace OpticalLaserControl
                 {
                     throw new ArgumentException("Invalid value for either DefaultAmps or MaxAmps for LDD " + val.Name); //Check amps values (which might be checked in GUI as well)
                 }
-                else if ((ushort)((lddCV.MaxAmps - lddCV.ConvertAmps.B) / lddCV.ConvertAmps.M +.5) > 4095)
+                else if ((lddCV.MaxAmps - lddCV.ConvertAmps.B) / lddCV.ConvertAmps.M +.5 >= 4096)
                 {
                     throw new ArgumentException("Invalid value(s) for " + val.Name + "! The MaxAmps value converts to a raw value that is greater than 4095 using the M and B parameters specified");
                 }

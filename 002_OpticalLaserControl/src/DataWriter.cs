@@ -98,12 +98,13 @@ namespace OpticalLaserControl
 
             PowerTable = r.ReadPowerTable();
             // An empty table is padded later by PrepPowerConvertTable, so MaxPower is taken here
-            // from the table as read, before that padding.
+            // from the table as read, before that padding. Rows may come in any order; the
+            // highest power is that of the 100% row once the table is sorted and checked.
             if(PowerTable.Count == 0) {
                 MaxPower = 4096f; // This is for compatibility with the pyro sensor.
             }
             else {
-                MaxPower = (float)PowerTable[PowerTable.Count - 1].Watts;
+                MaxPower = (float)PowerTable.Max(x => x.Watts);
             }            
         }
 
@@ -252,7 +253,7 @@ namespace OpticalLaserControl
                 // If the shared data folder cannot be written, the export goes to a throwaway
                 // memory stream, so table generation still succeeds.
                 exportCsv = new FileStream(exportPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
-            }catch(UnauthorizedAccessException) {
+            }catch(Exception ex) when (ex is UnauthorizedAccessException || ex is DirectoryNotFoundException) {
                 exportCsv = new MemoryStream();
             }
 

@@ -159,9 +159,9 @@ namespace OpticalLaserControl
                 else
                 {
                     // LDDs is one flat list across stages, so a per-stage Idx must be turned into
-                    // a position in that list. Stage0 skips the loop and uses position 0.
+                    // a position in that list.
                     var lddCount = 0;
-                    if(CType >= ComponentType.Stage1)
+                    if(CType >= ComponentType.Stage0)
                     {
                         // This assumes LDDs are ordered by stage. With two LDDs in stage 1, then
                         // stage 2, an error for Stage2 with Idx 1 counts 2 and adds 1, giving

@@ -440,6 +440,8 @@ namespace OpticalLaserControl
 
 				return UpdateResult.Failed;
 			}
+			// The timed wait does not wait for the stderr handler; this one does.
+			p.WaitForExit();
 
 			// Parse for success
 
@@ -473,7 +475,7 @@ namespace OpticalLaserControl
 			// report success or failure
 
 			Logger.Log(LogType.Firmware, output);
-			if (bytesWrote2 == bytesWrote1 && output.Contains("avrdude.exe done.  Thank you.") && !Regex.Match(output, @"avrdude\.exe:*(read|write) error:").Success)
+			if (bytesWrote2 == bytesWrote1 && output.Contains("avrdude.exe done.  Thank you.") && !Regex.Match(output, @"avrdude\.exe:.*(read|write) error:").Success)
 			{
 				MuiMessageBox.Show("Firmware was written successfully.", "Fabrikam Photonics", MessageBoxButton.OK, MuiMessageBoxImage.Information);
 				return UpdateResult.Succeeded;
@@ -592,6 +594,7 @@ namespace OpticalLaserControl
 			catch (Exception ex)
 			{
 				Logger.LogException(LogType.Firmware, ex, "Exception thrown while Updating CSV");
+				err = LaserError.Other;
 				MuiMessageBox.Show("Failed to initialize the Laser Controller."
 					+ Environment.NewLine + ex.TargetSite + ": " + Environment.NewLine + ex.GetType() + ": " + Environment.NewLine + ex.Message, MuiMessageBoxPreset.Error);
 			}

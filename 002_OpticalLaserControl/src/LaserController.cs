@@ -167,9 +167,7 @@ namespace OpticalLaserControl
             private set
             {
                 _firmwareVersion = value;
-                // The raised name does not match the property name, so bindings to FirmwareVersion
-                // are not refreshed by this call.
-                OnPropertyChanged("FimrwareVersion");
+                OnPropertyChanged("FirmwareVersion");
             }
         }
 
@@ -203,10 +201,11 @@ namespace OpticalLaserControl
                 }
                 catch (TimeoutException)
                 {
-                    // After a timeout, err is still NoComm and not OK, so the else branch below
-                    // logs and raises LaserErrored a second time.
+                    // Reported here once; the return keeps the else branch below from reporting it
+                    // again.
                     Logger.LogLaserError(LaserError.NoComm, SerialNumber, $"Error while attempting to {desired} the pilot light");
                     LaserErrored(this, new LaserErrorEventArgs(new FullLaserError(LaserErrorSource.ArduinoCmd, err)));
+                    return;
                 }
 
                 if (err == LaserError.OK)
@@ -632,6 +631,7 @@ namespace OpticalLaserControl
                 Logger.Log(LogType.Connection,
                     "Laser controller has incompatible firmware version of " + Globals.GetReadableFirmware(FirmwareVersion), true);
 
+                _arduino.Disconnect();
                 return false;
             }
 
@@ -648,12 +648,14 @@ namespace OpticalLaserControl
             {
                 Logger.LogException(LogType.Connection, ae, $"[{SerialNumber}] Bad value in CSV:");
                 MuiMessageBox.Show("Failed to connect to laser controller at " + Address + ": " + ae.Message, MuiMessageBoxPreset.Error);
+                _arduino.Disconnect();
                 return false;
             }
             catch (FileFormatException ffe)
             {
                 Logger.LogException(LogType.Connection, ffe, $"[{SerialNumber}] Bad format of CSV:");
                 MuiMessageBox.Show("Failed to connect to laser controller at " + Address + ": " + ffe.Message, "Invalid Laser Configuration");
+                _arduino.Disconnect();
                 return false;
             }
 
@@ -679,8 +681,8 @@ namespace OpticalLaserControl
 
             if (err == LaserError.NeedInit)
             {
-                // The serial link is left open on NeedInit, unlike the error path below.
                 Logger.Log(LogType.Connection, "failed to read CSV, Laser controller at " + Address + " needs init", true);
+                _arduino.Disconnect();
                 return false;
             }
 
@@ -710,27 +712,30 @@ namespace OpticalLaserControl
                 sr = new FileStream(path, FileMode.Create, FileAccess.ReadWrite);
                 numRead = _arduino.ReadCSVFile(sr);
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is DirectoryNotFoundException)
             {
                 // If the shared data folder cannot be written, the CSV is kept in memory instead.
                 sr = new MemoryStream();
                 numRead = _arduino.ReadCSVFile(sr);
             }
-            // The stream must be rewound to the start after writing, or the parse would read
-            // nothing.
-            sr.Seek(0, SeekOrigin.Begin);
+            using (sr)
+            {
+                // The stream must be rewound to the start after writing, or the parse would read
+                // nothing.
+                sr.Seek(0, SeekOrigin.Begin);
 
-            //This CSV file should be much bigger
-            if (numRead > 1000)
-            {
-                Logger.Log(LogType.Connection, $"[{SerialNumber}] Beginning CSV parse");
-                errorsFound = _data.ReadControllerValues(sr);
-                Logger.Log(LogType.Connection, $"[{SerialNumber}] Finished CSV parse");
-            }
-            else
-            {
-                errorsFound = LaserError.NeedInit;
-                Logger.Log(LogType.Connection, $"[{SerialNumber}] CSV file read was less than 1000 bytes, laser needs init", true);
+                //This CSV file should be much bigger
+                if (numRead > 1000)
+                {
+                    Logger.Log(LogType.Connection, $"[{SerialNumber}] Beginning CSV parse");
+                    errorsFound = _data.ReadControllerValues(sr);
+                    Logger.Log(LogType.Connection, $"[{SerialNumber}] Finished CSV parse");
+                }
+                else
+                {
+                    errorsFound = LaserError.NeedInit;
+                    Logger.Log(LogType.Connection, $"[{SerialNumber}] CSV file read was less than 1000 bytes, laser needs init", true);
+                }
             }
         }
 
@@ -830,7 +835,7 @@ namespace OpticalLaserControl
             Logger.Log(LogType.Connection, $"[{SerialNumber}] Update interval  = {UpdateTimer.Interval.TotalMilliseconds}");
 
             // Every restart begins a fresh cycle at the Global stage.
-            UpdateIndex = 0;
+            UpdateIndex = _data.SensorCount - 1;
             Updating = UpdateStage.Global;
             if (enable)
             {
@@ -922,7 +927,7 @@ namespace OpticalLaserControl
                     if (UpdateIndex != Data.PyrometerSensorIdx)
                     {
                         // UpdateIndex enters this stage as SensorCount - 1, which is set at the
-                        // end of the LDDs stage. The first cycle after EnableTimer starts at 0.
+                        // end of the LDDs stage and by EnableTimer.
                         _data.Sensors[UpdateIndex].DoUpdate();
                     }
 
@@ -1067,8 +1072,10 @@ namespace OpticalLaserControl
             OnPropertyChanged(nameof(PowerLockEnabled));
             OnPropertyChanged(nameof(TPCEnabled));
 
-            // newState.Error is dereferenced here without the null check used above.
-            ToolTip = FullLaserError.GetErrorStr(newState.Error.Err);
+            if (newState.Error != null)
+            {
+                ToolTip = FullLaserError.GetErrorStr(newState.Error.Err);
+            }
 
             CurrentState = newState;
         }
@@ -1085,8 +1092,8 @@ namespace OpticalLaserControl
         {
             try
             {
-                // The inner catch swallows every exception, including TimeoutException, so the
-                // outer handler is never reached.
+                // The inner catch swallows every exception but TimeoutException, which the outer
+                // handler reports.
                 try
                 {
                     _data.PyrometerSensor.DoUpdate();
@@ -1098,7 +1105,7 @@ namespace OpticalLaserControl
                     ttgw?.Graph(DateTime.Now.ToString("mm:ss.fff"), pyro, el.PowerPercent);
                     tpcWindow?.DoUpdate(pyro);
                 }
-                catch
+                catch (Exception ex) when (!(ex is TimeoutException))
                 {
                 }
             }

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Management;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -43,6 +44,8 @@ namespace OpticalLaserControl
         private static readonly int _maxGroups = 16;
         private static DeviceNotifier _notifier = new DeviceNotifier();
         private readonly SettingsData _settings;
+        /// <summary>One scan at a time: a scan asked for while one runs waits for it.</summary>
+        private readonly SemaphoreSlim _scanLock = new SemaphoreSlim(1);
         
 
         //FoundControllers contains instances of all Avalible Controllers. 3 Inits: from Control Window (given) from Scans and from Settins (Inits)
@@ -149,6 +152,11 @@ namespace OpticalLaserControl
             {
                 foreach (string address in group)
                 {
+                    // Still listed from an earlier scan: its entry already holds it.
+                    if (ConnectedAddresses.Contains(address))
+                    {
+                        continue;
+                    }
 
                     Logger.Log(LogType.Connection, "Trying to confirm connection to " + address);
                     AvalibleLaserController cl = new AvalibleLaserController(address);
@@ -187,8 +195,17 @@ namespace OpticalLaserControl
             await Scan();
         }
 
+        protected override void OnClosed(EventArgs e)
+        {
+            // The notifier is static and outlives this window.
+            _notifier.NotifyUsbAdded_ -= Notifier_NotifyUsbAdded_;
+            _notifier.NotifyUsbRemoved_ -= Notifier_NotifyUsbRemoved_;
+            base.OnClosed(e);
+        }
+
         public async Task Scan()
         {
+            await _scanLock.WaitAsync();
             SetWaitCursor();
             //Resets the connections list and then scans for active connections
             //This happens on window load as well as when the refresh button is pressed or when the window is coming back into focus.
@@ -270,6 +287,7 @@ namespace OpticalLaserControl
             // Raised only after the buttons are re-enabled and the count is shown, so subscribers
             // see the finished list.
             Update?.Invoke(this, new EventArgs());
+            _scanLock.Release();
         }
 
         private void ScanCOMPorts()
@@ -307,6 +325,8 @@ namespace OpticalLaserControl
                     }
                 }
             }
+            ports.Dispose();
+            searcher.Dispose();
         }
 
 
@@ -546,14 +566,14 @@ namespace OpticalLaserControl
             }
 
             //entering interface selection mode
+            KeysDown.RemoveAll(Keyboard.IsKeyUp);
             if (KeysDown.IndexOf(e.Key) >= 0)
             {
                 return;
             }
             KeysDown.Add(e.Key);
-            // The interface selector only appears when exactly O and E are held together. KeysDown
-            // is never cleared here, so this check only succeeds while O and E are the only keys
-            // pressed since the window opened.
+            // The interface selector only appears when exactly O and E are held together; keys
+            // released since are dropped from KeysDown above.
             if (KeysDown.IndexOf(Key.O) >= 0 && KeysDown.IndexOf(Key.E) >= 0 && KeysDown.Count == 2)
             {
                 interfaceSelectionPanel.Visibility = Visibility.Visible;

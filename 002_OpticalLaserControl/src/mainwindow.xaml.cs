@@ -642,6 +642,7 @@ namespace OpticalLaserControl
                     }
                 } else {
                     e.Cancel = true;
+                    return;
                 }
             }
             foreach (ControllerBase controller in ConnectedLasers) {

@@ -223,7 +223,7 @@ namespace OpticalLaserControl.Windows
                         // to them together and ResetGraph clears them together.
                         for (int i = 0; i < GraphCount; i++)
                         {
-                            writer.WriteLine($"{TimeReadings[i]},{TempReadings[i]},{PowerReadings[i]}");
+                            writer.WriteLine(string.Format(Globals.GlobalCulture, "{0},{1},{2}", TimeReadings[i], TempReadings[i], PowerReadings[i]));
                         }
                     }
                 }
