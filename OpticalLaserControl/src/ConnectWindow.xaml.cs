@@ -23,7 +23,7 @@ using CommandMessenger;
 namespace OpticalLaserControl
 {
     /// <summary>
-    /// Interaction logic for connectWindow.xaml
+    /// Interaction logic for ConnectWindow.xaml
     /// </summary>
     public partial class ConnectWindow : Window
     {
