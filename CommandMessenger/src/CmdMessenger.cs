@@ -244,7 +244,7 @@ namespace CommandMessenger
         {
             // If any pending wait matches the ID, the command goes only to the waiting sender and
             // no callback runs. Every matching wait receives the same command instance.
-            var isPollingControlRequired = true;
+            var dispatchToCallback = true;
             // Check if we are waiting for a specific command that has been sent earlier
             lock (_WaitForCmdList)
             {
@@ -253,13 +253,13 @@ namespace CommandMessenger
                     if (waitCmd.CmdId == e.Cmd.CommandId)
                     {
                         waitCmd.Cmd = e.Cmd;
-                        isPollingControlRequired = false;
+                        dispatchToCallback = false;
                     }
                 }
             }
             // Raised for every received command, including acknowledgements consumed by a wait.
             InvokeBytesReceivedEvent(e);
-            if (isPollingControlRequired)
+            if (dispatchToCallback)
             {
                 // invoke default callback or user-defined callback if necessary
                 MessengerCallbackFunction messengerCallbackFunction = null;

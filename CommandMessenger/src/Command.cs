@@ -175,13 +175,13 @@ namespace CommandMessenger
         /// </summary>
         public static T GetFromBytes<T>(byte[] inVal, int startIdx) where T: new()
         {
-            T str = new T();
+            T value = new T();
             // Get structure size
-            int size = Marshal.SizeOf(str);
+            int size = Marshal.SizeOf(value);
             // Check if we can acess this data.
             if (size > inVal.Length-startIdx)
             {
-                throw new IndexOutOfRangeException("Insufficient binary data to execute ReadArg<" + str.GetType().Name + ">()");
+                throw new IndexOutOfRangeException("Insufficient binary data to execute ReadArg<" + value.GetType().Name + ">()");
             }
 
             // Allocate memory
@@ -191,12 +191,12 @@ namespace CommandMessenger
             Marshal.Copy(inVal, startIdx, handle, size);
 
             // Marshal the data to a new instance
-            str = (T)Marshal.PtrToStructure(handle, typeof(T));
+            value = (T)Marshal.PtrToStructure(handle, typeof(T));
 
             // Free our allocaded memory
             Marshal.FreeHGlobal(handle);
 
-            return str;
+            return value;
         }
 
         public BinaryInputCommand(int cmdId, byte[] arguments):base(cmdId, true)

@@ -17,9 +17,9 @@ namespace CommandMessenger
         public abstract void AddArgument<T>(T arg) where T : new();
         public abstract void AddArgument<T>(IList<T> arg) where T : new();
 
-        protected OutputCommand(int cmdId, bool reqAc, int ackCmdId, int timeout, bool isBinary)
+        protected OutputCommand(int cmdId, bool reqAck, int ackCmdId, int timeout, bool isBinary)
         {
-            ReqAck = reqAc;
+            ReqAck = reqAck;
             CmdId = cmdId;
             AckCmdId = ackCmdId;
             Timeout = timeout;
@@ -40,13 +40,13 @@ namespace CommandMessenger
         {
             // Ids 0 to 127 are text commands; 128 to 255 are kept for binary commands so the
             // receiver can tell the two apart from the first byte.
-            if (cmdId >= 128 || cmdId < 0) throw new ArgumentException("Command ID out of range.");
+            if (cmdId >= CmdMessenger.FirstBinaryCommandId || cmdId < 0) throw new ArgumentException("Command ID out of range.");
         }
 
         public AsciiOutputCommand(int cmdId, int ackCmdId, int timeout)
             : base(cmdId, true, ackCmdId, timeout, false)
         {
-            if (cmdId >= 128 || cmdId < 0) throw new ArgumentException("Command ID out of range.");
+            if (cmdId >= CmdMessenger.FirstBinaryCommandId || cmdId < 0) throw new ArgumentException("Command ID out of range.");
         }
 
         public string GetCommandString(char fieldSeperator, char commandSeparator, bool printLf)
@@ -99,13 +99,13 @@ namespace CommandMessenger
         {
             // Binary ids must sit in 128 to 255 so they fit one byte and cannot be read as a text
             // command id.
-            if (cmdId < 128 || cmdId > 255) throw new ArgumentException("Command ID out of range.");
+            if (cmdId < CmdMessenger.FirstBinaryCommandId || cmdId > 255) throw new ArgumentException("Command ID out of range.");
         }
 
         public BinaryOutputCommand(int cmdId, int ackCmdId, int timeout)
             : base(cmdId, true, ackCmdId, timeout, true)
         {
-            if (cmdId < 128 || cmdId > 255) throw new ArgumentException("Command ID out of range.");
+            if (cmdId < CmdMessenger.FirstBinaryCommandId || cmdId > 255) throw new ArgumentException("Command ID out of range.");
         }
 
         public static byte[] ToBytes<T>(T inVal) where T : new()

@@ -31,14 +31,14 @@ namespace CommandMessenger
            
         }
 
-        public PriteVoSearch(System.Net.IPAddress ipr)
+        public PriteVoSearch(System.Net.IPAddress localAddress)
         {
             // Set up UDP class
             SckUDP = new PriteVoComms.clsSckUDP();
             SckUDP.DataArrival += new PriteVoComms.clsSckUDP.DataArrivalEventHandler(SckUDP_DataArrival);
             SckUDP.SocketError += new PriteVoComms.clsSckUDP.SocketErrorEventHandler(SckUDP_SocketError);
             // Port 0 lets the operating system choose a free local port for the replies.
-            SckUDP.Bind(ipr, 0);
+            SckUDP.Bind(localAddress, 0);
 
             // Set up security class
             Sec = new PriteVoComms.clsSEC();
@@ -92,8 +92,8 @@ namespace CommandMessenger
           
 
             // copy the received bytes
-            byte[] newdat = new byte[length];
-            Array.ConstrainedCopy(dat,0,newdat,0,length);
+            byte[] replyBytes = new byte[length];
+            Array.ConstrainedCopy(dat,0,replyBytes,0,length);
             // Replies shorter than 10 bytes are ignored. Otherwise the first 10 bytes are dropped
             // and the rest is decoded as ASCII, e.g. a 25-byte reply yields 15 characters.
             if (length < 10)
@@ -103,11 +103,11 @@ namespace CommandMessenger
             }
 
             // skip the first 10 bytes of the reply
-            byte[] newdat2 = new byte[length-10];
-            Array.ConstrainedCopy(newdat, 10, newdat2, 0, length-10);
+            byte[] replyBody = new byte[length-10];
+            Array.ConstrainedCopy(replyBytes, 10, replyBody, 0, length-10);
 
             // Convert message to char
-            string recivedMsg = System.Text.Encoding.ASCII.GetString(newdat2);
+            string recivedMsg = System.Text.Encoding.ASCII.GetString(replyBody);
 
 
             // Check the header of the reply

@@ -60,7 +60,7 @@ namespace CommandMessenger
                     // back are not taken as a command.
                     _IncomingCommandID = -2;
 
-                    int cnt = 0;
+                    int separatorCount = 0;
                     var sw = new Stopwatch();
                     sw.Start();
                     while (sw.ElapsedMilliseconds < timeoutMs)
@@ -71,9 +71,9 @@ namespace CommandMessenger
                             char inChar = ByteToChar(inByte);
                             // Only an unbroken run of separators counts; any other byte starts the
                             // count again from zero.
-                            cnt = (inChar == CommandSeparator ? cnt + 1 : 0);
+                            separatorCount = (inChar == CommandSeparator ? separatorCount + 1 : 0);
                         }
-                        if (cnt >= 3)
+                        if (separatorCount >= 3)
                         {
                             ResetForNextCommand();
                             // The event handler is attached only after a successful handshake, so
@@ -200,7 +200,7 @@ namespace CommandMessenger
             }
 
             // It's a binary stream
-            if (_IncomingCommandID >= 128)
+            if (_IncomingCommandID >= CmdMessenger.FirstBinaryCommandId)
             {
                 _BinaryBuffer.Add(inByte);
                 // The first two bytes after a binary id give the payload length. A length of zero
@@ -231,7 +231,7 @@ namespace CommandMessenger
                 if (_IncomingCommandID == -1)
                 {
                     // reading command number as string
-                    if (inByte >= 128)
+                    if (inByte >= CmdMessenger.FirstBinaryCommandId)
                     {
                         // A byte of 128 or more only begins a binary command when no id digits
                         // have come before it. Otherwise the line is dropped.
@@ -260,7 +260,7 @@ namespace CommandMessenger
                         // A text id must be one to three digits in 0 to 127. After a bad id, a
                         // separator lets the next byte start a fresh command, while a field
                         // separator skips the rest of the line.
-                        if (_Buffer.Length < 1 || _Buffer.Length > 3 || !int.TryParse(_Buffer, out _IncomingCommandID) || _IncomingCommandID >= 128 || _IncomingCommandID < 0)
+                        if (_Buffer.Length < 1 || _Buffer.Length > 3 || !int.TryParse(_Buffer, out _IncomingCommandID) || _IncomingCommandID >= CmdMessenger.FirstBinaryCommandId || _IncomingCommandID < 0)
                         {
                             ResetForNextCommand();   // bad command id
                             _IncomingCommandID = inChar == CommandSeparator ? -1 : -2;
