@@ -140,14 +140,14 @@ namespace OpticalLaserControl
 		private void HandleError(string str)
 		{
 			// Invoke blocks the messenger thread until the message box is dismissed.
-			_dispatcher.Invoke((Action)(() =>
+			_dispatcher.Invoke(() =>
 			{
 				Logger.Log(LogType.Laser, "[" + SerialNum.ToString() + "].ERROR: " + str, true);
 				MuiMessageBox.Show("A debug-mode error has been received from " + SerialNum.ToString() + ": "
 					+ Environment.NewLine + str + Environment.NewLine + Environment.NewLine +
 					"If you are an end-user, you should not be seeing this message; please request a Release version of this software.",
 					MuiMessageBoxPreset.Error);
-			}));
+			});
 		}
 
 		private void OnInfo(InputCommand arguments)
@@ -157,7 +157,7 @@ namespace OpticalLaserControl
 
 		public void OnAck(InputCommand arguments)
 		{
-			Int16 indexResp = arguments.ReadInt16Arg();
+			arguments.ReadInt16Arg();
 		}
 
 		public void OnLaserError(InputCommand arguments)
@@ -254,16 +254,16 @@ namespace OpticalLaserControl
 		private bool HandleCommsError()
 		{
 			Disconnect();
-			bool con = Connect(this.Address);
+			bool reconnected = Connect(this.Address);
 
 			CommsErrorCount++;
-			Logger.Log(LogType.Connection, String.Format("[{0}]CommsErrorCount = {1};  Reconnect okay = {2}", SerialNum, CommsErrorCount, con), true);
+			Logger.Log(LogType.Connection, String.Format("[{0}]CommsErrorCount = {1};  Reconnect okay = {2}", SerialNum, CommsErrorCount, reconnected), true);
 
 			// If we attempt to communicate three times without success, signal an error
 			if(CommsErrorCount > 3) {
 				return false;
 			}
-			return con;
+			return reconnected;
 		}
 
 		public LaserError LDDEnable(int stage, int idx, bool on)
@@ -569,7 +569,7 @@ namespace OpticalLaserControl
 			if (ic != null) {
 				err = (LaserError)(ic.ReadUInt16Arg());
 			}
-			return err;;
+			return err;
 		}
 
 		public LaserError TPCShutter()
@@ -704,9 +704,7 @@ namespace OpticalLaserControl
 			Logger.Log(LogType.Connection, "Read Power Corrrection Table from MCU, " + byte_count + " bytes, expected " + expected_size, false);
 
 			for (int i = 0; i < 4096; i++) {
-				PowerCorrectionFactors item = new PowerCorrectionFactors();
-				item = bin.ReadArg<PowerCorrectionFactors>();
-				powers[i] = item;
+				powers[i] = bin.ReadArg<PowerCorrectionFactors>();
 			}
 			return powers;
 		}
@@ -774,11 +772,11 @@ namespace OpticalLaserControl
 			BinaryOutputCommand cmd = new BinaryOutputCommand((int)Command.oConfigGlobal, (int)Command.iError, this.Timeout);
 			// The globals struct sent must match the layout the firmware expects, chosen by the
 			// major and minor version: 6.0+, 5.2+, or the 5.0 layout otherwise.
-			uint majorVer = this._firmwareVersion >> 16;
-			if (majorVer >= 0x0600) {
+			uint majorMinor = this._firmwareVersion >> 16;
+			if (majorMinor >= 0x0600) {
 				Logger.Debug(GVals.PyroHighRange.ToString());
 				cmd.AddArgument(GVals);
-			} else if(majorVer >= 0x0502) {
+			} else if(majorMinor >= 0x0502) {
 				cmd.AddArgument(GVals.GetCV_5_2());
 			} else {
 				cmd.AddArgument(GVals.GetCV_5_0());
@@ -860,9 +858,9 @@ namespace OpticalLaserControl
 			AsciiOutputCommand d = new AsciiOutputCommand((int)Command.oConfigMode, (int)Command.iError, this.Timeout);
 			d.AddArgument(ConfigModeMagicNum);
 			d.AddArgument(false);
-			Int16 resp3 = _cmdMessenger.SendCommand(d).ReadInt16Arg();
-			le = (LaserError)resp3;
-			if (resp3 != (int)LaserError.OK) {
+			Int16 commitResp = _cmdMessenger.SendCommand(d).ReadInt16Arg();
+			le = (LaserError)commitResp;
+			if (commitResp != (int)LaserError.OK) {
 				Logger.Log(LogType.Firmware, "Error received while writing to EEPROM: " + FullLaserError.GetErrorStr(le), false);
 				return le;
 			}
@@ -925,11 +923,11 @@ namespace OpticalLaserControl
 			try {
 				BinaryInputCommand gs = (BinaryInputCommand)_cmdMessenger.SendCommand(
 					new BinaryOutputCommand((int)Command.xGetGlobalStateBinary, (int)Command.xGetGlobalStateBinary, this.Timeout));
-				uint majorVer = this._firmwareVersion >> 16;
-				if (majorVer >= 0x0600) {
+				uint majorMinor = this._firmwareVersion >> 16;
+				if (majorMinor >= 0x0600) {
 					gstate = new GState(gs.ReadArg<GStateBin6_0>());
 				}
-				else if(majorVer >= 0x0502) {
+				else if(majorMinor >= 0x0502) {
 					gstate = new GState(gs.ReadArg<GStateBin5_2>());
 				}
 				else {
@@ -1051,11 +1049,10 @@ namespace OpticalLaserControl
 			str.Append("Error Index,Component Type,Index,Error,Error Str\n");
 			// Exactly 50 entries are printed, so ErrorLogList.Log must hold at least 50 items.
 			for(int i = 0; i < 50; i++) {
-				byte ii = list.Log[i].Index;
+				byte entryIndex = list.Log[i].Index;
 				FullLaserError err = list.Log[i].Error;
 				string errstr = FullLaserError.GetErrorStr(list.Log[i].Error.Err);
-				string istr = String.Format("{0},{1},{2},{3},{4}\n", ii, err.CType, err.Idx, err.Err, errstr);
-				str.Append(istr);
+				str.Append(String.Format("{0},{1},{2},{3},{4}\n", entryIndex, err.CType, err.Idx, err.Err, errstr));
 			}
 
 			return str.ToString();

@@ -275,23 +275,22 @@ namespace OpticalLaserControl
         {
             get
             {
-                double MinPulseWidth;
+                double maxWidth;
                 try
                 {
-                    MinPulseWidth = Math.Round(MaxPulseWidth, PulseDecimals);
+                    maxWidth = Math.Round(MaxPulseWidth, PulseDecimals);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
-                    MinPulseWidth = Math.Round(MaxPulseWidth, 0);
+                    maxWidth = Math.Round(MaxPulseWidth, 0);
                 }
                 // Clamps the label to the pulse range allowed by the frequency limits. With 100 Hz
                 // to 1000 Hz, the range is 1 ms to 10 ms.
-                if (MinPulseWidth > 1 / PwmMinimum * 1000)
-                    MinPulseWidth = 1 / PwmMinimum * 1000;
-                if (MinPulseWidth < 1 / PwmMaximum * 1000)
-                    MinPulseWidth = 1 / PwmMaximum * 1000;
-                string ret = string.Format("/{0}", MinPulseWidth);
-                return ret;
+                if (maxWidth > 1 / PwmMinimum * 1000)
+                    maxWidth = 1 / PwmMinimum * 1000;
+                if (maxWidth < 1 / PwmMaximum * 1000)
+                    maxWidth = 1 / PwmMaximum * 1000;
+                return string.Format("/{0}", maxWidth);
             }
         }
         /// <summary>
@@ -302,13 +301,13 @@ namespace OpticalLaserControl
         {
             get
             {
-                double num = 0.01;
-                while (MaxPulseWidth > num)
-                    num *= 10;
-                // num is the smallest power of ten, starting at 0.01, that is not below
-                // MaxPulseWidth. A 5 ms maximum gives num 10, so 5 - 1 = 4 decimals. A maximum
+                double powerOfTen = 0.01;
+                while (MaxPulseWidth > powerOfTen)
+                    powerOfTen *= 10;
+                // powerOfTen is the smallest power of ten, starting at 0.01, that is not below
+                // MaxPulseWidth. A 5 ms maximum gives powerOfTen 10, so 5 - 1 = 4 decimals. A maximum
                 // above 10^5 makes the result negative.
-                return 5 - (int)Math.Log10(num);
+                return 5 - (int)Math.Log10(powerOfTen);
             }
         }
         /// <summary>
@@ -319,11 +318,11 @@ namespace OpticalLaserControl
         {
             get
             {
-                double num = 0.01;
-                while (MaxPulseWidth > num)
-                    num *= 10;
+                double powerOfTen = 0.01;
+                while (MaxPulseWidth > powerOfTen)
+                    powerOfTen *= 10;
                 // Same search as PulseDecimals. A 5 ms maximum gives 10 / 100 = 0.1.
-                return num / 100;
+                return powerOfTen / 100;
             }
         }
 
@@ -337,14 +336,14 @@ namespace OpticalLaserControl
         /// <param name="ModulationMaximum">The pwm Frequency max.</param>
         /// <param name="ModulationMinimum">The pwm frequency minimum.</param>
         public AuxOutputsController(ArduinoController arduino, ushort serialNumber,
-            LDD_CV config, string name, int AnalogOutputPin, float ModulationMaximum,
+            LDD_CV config, string name, int analogOutputIndex, float ModulationMaximum,
             float ModulationMinimum)
         {
             _arduino = arduino;
             SerialNumber = serialNumber;
-            // A pin of 255 skips the analog output, and a maximum frequency of 0 or less skips
+            // An index of 255 skips the analog output, and a maximum frequency of 0 or less skips
             // PWM.
-            if (AnalogOutputPin != 255)
+            if (analogOutputIndex != 255)
                 InitAnalogOutput(name, config.DefaultAmps, config.MaxAmps);
             if (ModulationMaximum > 0)
                 InitModulationOutput(ModulationMinimum, ModulationMaximum);
@@ -363,14 +362,14 @@ namespace OpticalLaserControl
             AnalogMax = max;
             AnalogSetPoint = setPoint;
 
-            int indexA = name.IndexOf('(');
-            int indexB = name.IndexOf(')');
+            int openParen = name.IndexOf('(');
+            int closeParen = name.IndexOf(')');
             // "Current (A)" gives Units "A" and Name "Current". Empty brackets, a missing bracket,
             // or ')' before '(' fall back to "V" and keep the whole name.
-            if (indexA >= 0 && indexB >= 0 && indexB - indexA > 1)
+            if (openParen >= 0 && closeParen >= 0 && closeParen - openParen > 1)
             {
-                Units = name.Substring(indexA + 1, indexB - indexA - 1);
-                Name = name.Substring(0, indexA).TrimEnd();
+                Units = name.Substring(openParen + 1, closeParen - openParen - 1);
+                Name = name.Substring(0, openParen).TrimEnd();
             }
             else
             {
@@ -418,15 +417,15 @@ namespace OpticalLaserControl
             // period gives the duty fraction, scaled to 16 bits. At 1000 Hz, 0.5 ms gives 500 /
             // 1000 * 65536 = 32768. A full-period pulse gives 65536, which the next line caps to
             // 65535. Ceiling makes any nonzero pulse at least 1.
-            UInt32 PulseWidth = (UInt32)Math.Ceiling(PwmPulseWidth * 1000 / Period * 65536);
-            if (PulseWidth > UInt16.MaxValue)
-                PulseWidth = UInt16.MaxValue;
+            UInt32 duty = (UInt32)Math.Ceiling(PwmPulseWidth * 1000 / Period * 65536);
+            if (duty > UInt16.MaxValue)
+                duty = UInt16.MaxValue;
 
             LaserError les;
             try
             {
                 les = _arduino.SetAuxPwmVals(
-                    PwmEnabled, (UInt32)Period, (UInt16)PulseWidth);
+                    PwmEnabled, (UInt32)Period, (UInt16)duty);
             }
             catch(TimeoutException)
             {
@@ -441,7 +440,7 @@ namespace OpticalLaserControl
             else
             {
                 Logger.Log(LogType.User, $"[{SerialNumber}] Set auxilary pwm values to " +
-                    $"Enabled: {PwmEnabled}, Period: {Period}, Pulse Width: {PulseWidth}");
+                    $"Enabled: {PwmEnabled}, Period: {Period}, Pulse Width: {duty}");
             }
         }
     }

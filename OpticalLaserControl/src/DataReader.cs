@@ -54,12 +54,12 @@ namespace OpticalLaserControl
         private List<string> SectionOrder= new List<string> {"ChipName", "Global Parameter",  "SensorName", "LDDName", "% SetPoint"
         };
 
-        public DataReader(uint firmwareVerison, ushort serialNumber=0)
+        public DataReader(uint firmwareVersion, ushort serialNumber=0)
         {
-            FirmwareVersion = firmwareVerison;
+            FirmwareVersion = firmwareVersion;
             // Only the upper 16 bits of the firmware version select the required Global Parameter
             // line count.
-            var version = firmwareVerison >> 16;
+            var version = firmwareVersion >> 16;
 
             // Versions 1536 and up keep the default of 45 lines. 1282 to 1535 need 42, and
             // anything below 1282 needs 38.

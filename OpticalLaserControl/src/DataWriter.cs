@@ -24,7 +24,7 @@ namespace OpticalLaserControl
         public List<Sensor_CV> Sensor_CVs { get; set; }
 
         /// <summary>
-        /// Stays -1 when no sensor of type 4 is in the CSV, and then no sensor conversion is
+        /// Stays -1 when no OutputPower sensor is in the CSV, and then no sensor conversion is
         /// rewritten during upload.
         /// </summary>
         int PowerSensorIndex = -1;
@@ -55,7 +55,7 @@ namespace OpticalLaserControl
             foreach (SensorValues sv in sensors)
             {
                 sensorCVs.Add(sv.sensor_CV);
-                if (sv.sensor_CV.Type == 4)
+                if (sv.sensor_CV.Type == (byte)SensorType.OutputPower)
                 {
                     PowerSensorIndex = sv.Index;
                 }
@@ -84,14 +84,14 @@ namespace OpticalLaserControl
                     // Inverts the LDD's Amps = M*raw + B line to get the raw DAC count for
                     // MaxAmps, rounding by +0.5. For example, M=0.01, B=0 and MaxAmps=20 give
                     // 2000.5, which truncates to 2000.
-                    float maxAmpsIdx = ((lv.LDD_CV.MaxAmps - lv.LDD_CV.ConvertAmps.B) * (1 / lv.LDD_CV.ConvertAmps.M)) + 0.5f;
+                    float lddMaxAmpsRaw = ((lv.LDD_CV.MaxAmps - lv.LDD_CV.ConvertAmps.B) * (1 / lv.LDD_CV.ConvertAmps.M)) + 0.5f;
                     // Clamps to the 12-bit DAC range 0..4095 before it is summed into MaxAmpsRaw.
-                    if (maxAmpsIdx < 0)
-                        maxAmpsIdx = 0;
-                    if (maxAmpsIdx > 4095)
-                        maxAmpsIdx = 4095;
+                    if (lddMaxAmpsRaw < 0)
+                        lddMaxAmpsRaw = 0;
+                    if (lddMaxAmpsRaw > 4095)
+                        lddMaxAmpsRaw = 4095;
 
-                    MaxAmpsRaw += (ushort)maxAmpsIdx;
+                    MaxAmpsRaw += (ushort)lddMaxAmpsRaw;
                 }
             }
             Global_CV = globalConfig.GlobalConfig;
@@ -285,8 +285,7 @@ namespace OpticalLaserControl
                     resultTable[i].AmpsToPercentPower = (ushort)(percentPower / 100 * 4096 + 0.5);
 
                     // Each index is treated directly as a raw 12-bit sensor reading.
-                    double powerSensorRaw = i * 1d;
-                    percentPower = PowerSensorRawToPercentPower(tableIn, powerSensorRaw);
+                    percentPower = PowerSensorRawToPercentPower(tableIn, i);
 
                     resultTable[i].PowerSensorRawToPercentPower = (ushort)(percentPower / 100 * 4096 + 0.5);
                     wr.WriteLine(resultTable[i].PercentPowerToAmps + "," + resultTable[i].AmpsToPercentPower + "," + resultTable[i].PowerSensorRawToPercentPower);

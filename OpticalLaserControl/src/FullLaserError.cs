@@ -160,7 +160,7 @@ namespace OpticalLaserControl
                 {
                     // LDDs is one flat list across stages, so a per-stage Idx must be turned into
                     // a position in that list.
-                    var lddCount = 0;
+                    var lddPosition = 0;
                     if(CType >= ComponentType.Stage0)
                     {
                         // This assumes LDDs are ordered by stage. With two LDDs in stage 1, then
@@ -170,17 +170,17 @@ namespace OpticalLaserControl
                         {
                             if(ldd.Stage == (int)CType)
                             {
-                                lddCount += Idx;
+                                lddPosition += Idx;
                                 break;
                             }
                             // An LDD of an earlier stage is counted and skipped; if no LDD matches
                             // the stage, the count ends at the list length and the lookup below
                             // throws.
-                            lddCount++;
+                            lddPosition++;
                         }
                     }
                     
-                    return LC.Data.LDDs[lddCount].LddName;
+                    return LC.Data.LDDs[lddPosition].LddName;
                 }
             }
 

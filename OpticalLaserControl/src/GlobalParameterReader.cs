@@ -104,10 +104,10 @@ namespace OpticalLaserControl
                 GlobalConfig.LShiftAmpsToFullAmps = 0;
                 GlobalConfig.RShiftAmpsToIndex = 0;
 
-                // The upper 16 bits hold the major version, and this also sets how many trailing
+                // The upper 16 bits hold the major and minor version, and this also sets how many trailing
                 // rows are read: 7 from 0x600, 4 from 0x502, and none below that.
-                uint majorVersion = _firmwareVersion >> 16;
-                if (majorVersion >= 0x600) {
+                uint majorMinor = _firmwareVersion >> 16;
+                if (majorMinor >= 0x600) {
                     GlobalConfig.MaxRatedPower = Convert.ToUInt16(lines[++i][1]);
                     GlobalConfig.PowerLock_A = Convert.ToSingle(lines[++i][1], Globals.GlobalCulture);
                     GlobalConfig.PowerLock_B = Convert.ToSingle(lines[++i][1], Globals.GlobalCulture);
@@ -116,7 +116,7 @@ namespace OpticalLaserControl
                     GlobalConfig.PyroHighRange = Convert.ToSingle(lines[++i][1], Globals.GlobalCulture);
                     GlobalConfig.PyroReadTime = Convert.ToUInt16(lines[++i][1]);
                 }
-                else if (majorVersion >= 0x502) {
+                else if (majorMinor >= 0x502) {
                     GlobalConfig.MaxRatedPower = Convert.ToUInt16(lines[++i][1]);
                     GlobalConfig.PowerLock_A = Convert.ToSingle(lines[++i][1], Globals.GlobalCulture);
                     GlobalConfig.PowerLock_B = Convert.ToSingle(lines[++i][1], Globals.GlobalCulture);
@@ -177,11 +177,11 @@ namespace OpticalLaserControl
             }
 
             // A power-monitor DAC chip must have a Type in the range 8..15.
-            if(GlobalConfig.DAC_PowerMonitor.ChipIdx != 0xff && chipValues[GlobalConfig.DAC_PowerMonitor.ChipIdx].Type < 8) {
+            if(GlobalConfig.DAC_PowerMonitor.ChipIdx != 0xff && chipValues[GlobalConfig.DAC_PowerMonitor.ChipIdx].Type < (byte)ChipType.DAC_TYPES) {
                 throw new ArgumentException(String.Format("Invalid value for DAC_PowerMonitor ChipIndex"));
             }
 
-            if(GlobalConfig.DAC_PowerMonitor.ChipIdx != 0xff && chipValues[GlobalConfig.DAC_PowerMonitor.ChipIdx].Type >= 16) {
+            if(GlobalConfig.DAC_PowerMonitor.ChipIdx != 0xff && chipValues[GlobalConfig.DAC_PowerMonitor.ChipIdx].Type >= (byte)ChipType.GPIO_TYPES) {
                 throw new ArgumentException(String.Format("Invalid value for DAC_PowerMonitor ChipIndex"));
             }
 

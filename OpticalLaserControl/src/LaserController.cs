@@ -687,7 +687,6 @@ namespace OpticalLaserControl
             }
 
             _arduino.Disconnect();
-            var er = new FullLaserError(LaserErrorSource.ArduinoCmd, err);
 
             Logger.Log(LogType.Connection, "Failed to connect to laser controller at " + Address + ": " + FullLaserError.GetErrorStr(err), true);
             return false;
@@ -703,32 +702,32 @@ namespace OpticalLaserControl
             var dataRoot = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             var path = Path.Combine(dataRoot, "TORMEREN", fileName);
 
-            Stream sr;
+            Stream csvStream;
             int numRead;
             try
             {
                 // FileMode.Create truncates any existing file, so the controller's copy always
                 // replaces the local one.
-                sr = new FileStream(path, FileMode.Create, FileAccess.ReadWrite);
-                numRead = _arduino.ReadCSVFile(sr);
+                csvStream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite);
+                numRead = _arduino.ReadCSVFile(csvStream);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException || ex is DirectoryNotFoundException)
             {
                 // If the shared data folder cannot be written, the CSV is kept in memory instead.
-                sr = new MemoryStream();
-                numRead = _arduino.ReadCSVFile(sr);
+                csvStream = new MemoryStream();
+                numRead = _arduino.ReadCSVFile(csvStream);
             }
-            using (sr)
+            using (csvStream)
             {
                 // The stream must be rewound to the start after writing, or the parse would read
                 // nothing.
-                sr.Seek(0, SeekOrigin.Begin);
+                csvStream.Seek(0, SeekOrigin.Begin);
 
                 //This CSV file should be much bigger
                 if (numRead > 1000)
                 {
                     Logger.Log(LogType.Connection, $"[{SerialNumber}] Beginning CSV parse");
-                    errorsFound = _data.ReadControllerValues(sr);
+                    errorsFound = _data.ReadControllerValues(csvStream);
                     Logger.Log(LogType.Connection, $"[{SerialNumber}] Finished CSV parse");
                 }
                 else
@@ -1099,10 +1098,10 @@ namespace OpticalLaserControl
                     _data.PyrometerSensor.DoUpdate();
                     float pyro = Data.PyrometerSensor.Value;
 
-                    var el = _arduino.GetStageState(Data.GetFinalStage().Index, retry: true);
+                    var stageState = _arduino.GetStageState(Data.GetFinalStage().Index, retry: true);
                     // The graph is plotted against wall-clock minutes:seconds.milliseconds,
                     // together with the final stage's power percent.
-                    ttgw?.Graph(DateTime.Now.ToString("mm:ss.fff"), pyro, el.PowerPercent);
+                    ttgw?.Graph(DateTime.Now.ToString("mm:ss.fff"), pyro, stageState.PowerPercent);
                     tpcWindow?.DoUpdate(pyro);
                 }
                 catch (Exception ex) when (!(ex is TimeoutException))
