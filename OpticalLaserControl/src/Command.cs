@@ -55,7 +55,7 @@ public enum Command
 
 
     /// <summary>
-    /// Continues after oConfigMode, so this is 23 and the list runs up to logAndLogStartFirmUpdate
+    /// Continues after oConfigMode, so this is 23 and the list runs up to oStartFirmUpdate
     /// at 36. It must stay below FirstBinCmd.
     /// </summary>
     oQueueStageEnable,
@@ -71,7 +71,7 @@ public enum Command
     xGetTPCField,
     oSetTPCEnable,
     oTPCShutter,
-    logAndLogStartFirmUpdate,   // Starts a network firmware update; takes the ushort port
+    oStartFirmUpdate,   // Starts a network firmware update; takes the ushort port
 
 
     /// <summary>

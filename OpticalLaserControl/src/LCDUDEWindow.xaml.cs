@@ -367,10 +367,10 @@ namespace OpticalLaserControl
 			var p = new Process();
 
 			// For Ethernet, port is the ip address
-			string readablePort = Port.Contains("COM") ? Port : $"net:{Port}:63030";
+			string avrdudePort = Port.Contains("COM") ? Port : $"net:{Port}:63030";
 
 			// a quote would end the quoted arguments of the command line
-			if (readablePort.Contains("\"") || FirmwareFileName.Contains("\""))
+			if (avrdudePort.Contains("\"") || FirmwareFileName.Contains("\""))
 			{
 				Logger.Log(LogType.Firmware, "Firmware update FAILED - invalid characters in port or file name", true);
 				return UpdateResult.Failed;
@@ -381,7 +381,7 @@ namespace OpticalLaserControl
 			var cmd = "/C " +
 				$"\"\"{_avrdudePath}\" " +
 				$"\"-C{_avrconfPath}\" "+
-				$"-v -V -patmega2560 -cwiring \"-P{readablePort}\" -b115200 -D \"-Uflash:w:{FirmwareFileName}:i\"\"";
+				$"-v -V -patmega2560 -cwiring \"-P{avrdudePort}\" -b115200 -D \"-Uflash:w:{FirmwareFileName}:i\"\"";
 
 			// this is all the info needed for running the CLI
 
@@ -401,17 +401,17 @@ namespace OpticalLaserControl
 			if (!Port.Contains("COM"))
 			{
 				ushort firmPort = 45965;
-				var logAndLog = new ArduinoController(this, 1000);
-				logAndLog.Connect(Port);
-				var msg = new CommandMessenger.AsciiOutputCommand((int)Command.logAndLogStartFirmUpdate, (int)Command.iError, 1000);
+				var arduino = new ArduinoController(this, 1000);
+				arduino.Connect(Port);
+				var msg = new CommandMessenger.AsciiOutputCommand((int)Command.oStartFirmUpdate, (int)Command.iError, 1000);
 				msg.AddArgument(firmPort);
 
-				if (logAndLog.GetCmdMsg().SendCommand(msg).ReadInt16Arg() != 0)
+				if (arduino.GetCmdMsg().SendCommand(msg).ReadInt16Arg() != 0)
 				{
-					logAndLog.Disconnect();
+					arduino.Disconnect();
 					return UpdateResult.Failed;
 				}
-				logAndLog.Disconnect();
+				arduino.Disconnect();
 			}
 
 			string output = "AVRDude output:";
@@ -445,8 +445,8 @@ namespace OpticalLaserControl
 
 			// Parse for success
 
-			int bytesWrote1 = 0;
-			int bytesWrote2 = -1;
+			int bytesToWrite = 0;
+			int bytesWritten = -1;
 
 			try
 			{
@@ -454,14 +454,14 @@ namespace OpticalLaserControl
 
 				string[] splitOut = output.Split('\n');
 				string line1 = splitOut.Where(l => l.Contains("writing flash")).First();
-				int paren = line1.IndexOf('(');
-				int bigb = line1.IndexOf('b');
-				bytesWrote1 = int.Parse(line1.Substring(paren + 1, bigb - paren - 2));
+				int countStart = line1.IndexOf('(');
+				int countEnd = line1.IndexOf('b');
+				bytesToWrite = int.Parse(line1.Substring(countStart + 1, countEnd - countStart - 2));
 
 				string line2 = splitOut.Where(l => l.Contains("bytes of flash written")).First();
-				paren = line2.IndexOf(':');
-				bigb = line2.IndexOf('b');
-				bytesWrote2 = int.Parse(line2.Substring(paren + 2, bigb - paren - 3));
+				countStart = line2.IndexOf(':');
+				countEnd = line2.IndexOf('b');
+				bytesWritten = int.Parse(line2.Substring(countStart + 2, countEnd - countStart - 3));
 			}
 			catch (Exception ex)
 			{
@@ -475,7 +475,7 @@ namespace OpticalLaserControl
 			// report success or failure
 
 			Logger.Log(LogType.Firmware, output);
-			if (bytesWrote2 == bytesWrote1 && output.Contains("avrdude.exe done.  Thank you.") && !Regex.Match(output, @"avrdude\.exe:.*(read|write) error:").Success)
+			if (bytesWritten == bytesToWrite && output.Contains("avrdude.exe done.  Thank you.") && !Regex.Match(output, @"avrdude\.exe:.*(read|write) error:").Success)
 			{
 				MuiMessageBox.Show("Firmware was written successfully.", "Fabrikam Photonics", MessageBoxButton.OK, MuiMessageBoxImage.Information);
 				return UpdateResult.Succeeded;
@@ -562,13 +562,12 @@ namespace OpticalLaserControl
 				err = data.VerifyCRC(CsvFileName);
 				if (err == LaserError.OK)  // Verify CRC succeeded, configuration data already saved
 				{
-					MessageBoxResult r;
-					r = MuiMessageBox.Show("The configuration file matches the Laser Controller configuration.\nWriting configuration to the Laser Controller is not necessary.\nWould you like to proceed anyway?", "Fabrikam Photonics", MessageBoxButton.YesNoCancel, MuiMessageBoxImage.Information);
+					MessageBoxResult r = MuiMessageBox.Show("The configuration file matches the Laser Controller configuration.\nWriting configuration to the Laser Controller is not necessary.\nWould you like to proceed anyway?", "Fabrikam Photonics", MessageBoxButton.YesNoCancel, MuiMessageBoxImage.Information);
 
 					if (HandleCsvConfirm(Arduino, firmVersion, r, ref err) == UpdateResult.Cancelled)
 					{
 						return UpdateResult.Cancelled;
-					};
+					}
 				}
 				else if (err == LaserError.NeedInit)  // Verify CRC failed, need to write configuration to instrument.
 				{
@@ -656,8 +655,7 @@ namespace OpticalLaserControl
 
 			// set the ports
 
-			var hashedPorts = ConnectWindow.ConnectedAddresses;
-			FoundPorts = new List<string>(hashedPorts);
+			FoundPorts = new List<string>(ConnectWindow.ConnectedAddresses);
 
 			if (!FoundPorts.Contains(Port))
 			{
