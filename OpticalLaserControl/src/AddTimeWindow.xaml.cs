@@ -46,8 +46,8 @@ namespace OpticalLaserControl
                 {
                     uint firmware = laserCont.FirmwareVersion;
                     // Only the top 16 bits of FirmwareVersion are compared, so any version whose
-                    // high half is at least 1281 qualifies regardless of the low half.
-                    if ((firmware >> 16) >= 1281u)
+                    // high half is at least 0x0501 (5.1) qualifies regardless of the low half.
+                    if ((firmware >> 16) >= 0x0501u)
                     {
                         Controllers.Add(new AddTimeController(laserCont));
                     }

@@ -90,11 +90,11 @@ namespace OpticalLaserControl
             KeysDown = new List<Key>();
 
             //Interface stuff
-            var addr = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
+            var hostAddresses = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
 
             // Only IPv4 addresses are offered. If the host has none, interfaceAddresses is empty
             // and indexing it throws.
-            var interfaceAddresses = Array.FindAll(addr,x => x.AddressFamily == AddressFamily.InterNetwork);
+            var interfaceAddresses = Array.FindAll(hostAddresses,x => x.AddressFamily == AddressFamily.InterNetwork);
 
             interfaceSelectionBox.ItemsSource = interfaceAddresses;
             // Setting SelectedIndex raises InterfaceSelectionBox_SelectionChanged, which already
@@ -146,7 +146,7 @@ namespace OpticalLaserControl
         {
             //Attemps to connect to all connections given by main. 
             //updates Given addresses to remove ones that didnt respond (they have since disconnected)
-            int groupcount = 0;
+            int groupIndex = 0;
 
             foreach (List<string> group in addresses)
             {
@@ -162,7 +162,7 @@ namespace OpticalLaserControl
                     AvalibleLaserController cl = new AvalibleLaserController(address);
                     // Given addresses arrive as one list per group, so the outer list position
                     // becomes the group index, with 0 being "None".
-                    cl.GroupIndex = groupcount;
+                    cl.GroupIndex = groupIndex;
                     if (cl.Connected)
                     {
                         cl.Checked = true;
@@ -178,7 +178,7 @@ namespace OpticalLaserControl
                     }
 
                 }
-                groupcount++;
+                groupIndex++;
             }
 
         }
@@ -584,12 +584,12 @@ namespace OpticalLaserControl
             //add or remove groups
 
             // get max
-            int m = 0;
+            int highestGroupIndex = 0;
             foreach (AvalibleLaserController avl in FoundControllers)
             {
-                if (avl.GroupIndex > m)
+                if (avl.GroupIndex > highestGroupIndex)
                 {
-                    m = avl.GroupIndex;
+                    highestGroupIndex = avl.GroupIndex;
                 }
             }
 
@@ -599,17 +599,17 @@ namespace OpticalLaserControl
             // the user always has an unused group to pick, capped at _maxGroups entries. Example:
             // Groups holds "None" and "Group 1" and a controller picks index 1, so "Group 2" is
             // appended.
-            if( m == groupsCount - 1 && groupsCount < _maxGroups) //create new group
+            if( highestGroupIndex == groupsCount - 1 && groupsCount < _maxGroups) //create new group
             {
                 AvalibleLaserController.Groups.Add("Group " + groupsCount.ToString());
    
             }
-            else if(m <= groupsCount - 3) //remove empty group
+            else if(highestGroupIndex <= groupsCount - 3) //remove empty group
             {
 
                 // Runs from the end backwards so RemoveAt never shifts an index that is still to
                 // be removed.
-                for(int i = groupsCount - 1; i > m + 1; i--)
+                for(int i = groupsCount - 1; i > highestGroupIndex + 1; i--)
                 {
                     AvalibleLaserController.Groups.RemoveAt(i);
                 }
@@ -662,7 +662,7 @@ namespace OpticalLaserControl
 
 
     /// <summary>
-    /// Creates the emergency stop text in the statusLabel
+    /// Creates the emergency stop text of the Emergency Stop menu header
     /// </summary>
 
     class EStopLabelConverter : IValueConverter
@@ -670,9 +670,9 @@ namespace OpticalLaserControl
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Value must be a boxed Key, otherwise the cast throws.
-            var v = (Key)value;
+            var key = (Key)value;
 
-            return string.Format("EMERGENCY STOP MODE ({0})", v);
+            return string.Format("EMERGENCY STOP MODE ({0})", key);
             
         }
 

@@ -42,10 +42,10 @@ namespace OpticalLaserControl
         {
             // The value must be an InterlockStatus. Any status other than Off or Software falls
             // through to red.
-            InterlockStatus x = (InterlockStatus)value;
-            if (x == InterlockStatus.Off)
+            InterlockStatus status = (InterlockStatus)value;
+            if (status == InterlockStatus.Off)
                 return new System.Windows.Media.SolidColorBrush(new System.Windows.Media.Color() { A = 255, R = 0x4C, G = 0xAF, B = 0x50 });
-            else if (x == InterlockStatus.Software)
+            else if (status == InterlockStatus.Software)
                 return System.Windows.Media.Brushes.Yellow;
             else
                 return System.Windows.Media.Brushes.Red;
@@ -60,10 +60,10 @@ namespace OpticalLaserControl
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            InterlockStatus x = (InterlockStatus)value;
+            InterlockStatus status = (InterlockStatus)value;
             // The label names the action the button performs, so Off offers "Set" and every other
             // status offers "Clear".
-            if (x == InterlockStatus.Off)
+            if (status == InterlockStatus.Off)
                 return "Set";
             else
                 return "Clear";

@@ -46,7 +46,7 @@ namespace OpticalLaserControl
         /// <summary>
         /// False when nothing is connected.
         /// </summary>
-        private bool _anyLasersEnabled {
+        private bool AnyLasersEnabled {
             get {
                 var anyEnabled = false;
                 foreach(ControllerBase con in ConnectedLasers) {
@@ -149,7 +149,7 @@ namespace OpticalLaserControl
             MessageTimer = new DispatcherTimer();
             // One second gathers errors that arrive close together into a single alert.
             MessageTimer.Interval = new TimeSpan(0, 0, 1);
-            MessageTimer.Tick += new EventHandler(MessageTimer_Tick);
+            MessageTimer.Tick += MessageTimer_Tick;
             
 
             // How long the stop key stays locked after it fires.
@@ -225,11 +225,11 @@ namespace OpticalLaserControl
                     addressesStr.Append(string.Join(", ", connectedAddresses[i]));
                 }
 
-                var list = addressesStr.ToString();
+                var addressList = addressesStr.ToString();
 
 
-                Logger.Debug(list);
-                Logger.Log(LogType.Connection, "Following addresses received for connection: [" + list + "]");
+                Logger.Debug(addressList);
+                Logger.Log(LogType.Connection, "Following addresses received for connection: [" + addressList + "]");
 
                 // One counter runs across groups and singles, so every laser gets a distinct Index
                 // for the Details button Uid and DetailsIndex to compare against. Failed
@@ -240,15 +240,15 @@ namespace OpticalLaserControl
 
                 // A laser system will be indicated by a new list being made, so we can skip the 1st list
                 foreach (var laserSystem in connectedAddresses.Skip(1)) {
-                    var Group = new GroupController();
-                    Group.GroupNumber = groupCounter++;
+                    var group = new GroupController();
+                    group.GroupNumber = groupCounter++;
 
                     foreach (var laserUnit in laserSystem) {
                         var connectedLaser = new LaserController(this, laserUnit, laserCounter++);
 
                         if (connectedLaser.Connect()) {
                             connectedLaser.EnableTimer(true);
-                            Group.AddController(connectedLaser);
+                            group.AddController(connectedLaser);
 
                             connectedLaser.LaserErrored += OnLaserErrored;
                         } else {
@@ -258,7 +258,7 @@ namespace OpticalLaserControl
                     }
 
                     // A group is added even when none of its lasers connected.
-                    ConnectedLasers.Add(Group);
+                    ConnectedLasers.Add(group);
                 }
 
                 // The 1st list will be singular lasers, so we iterate through them and add them back at the same indexes
@@ -321,7 +321,7 @@ namespace OpticalLaserControl
         private void FirmwareUpdateClk(object sender, RoutedEventArgs e) {
             // The updater runs only with every laser disabled. If any lasers are connected, it
             // runs only after the user agrees to disconnect them all.
-            if(_anyLasersEnabled) {
+            if(AnyLasersEnabled) {
                 MuiMessageBox.Show("Laser(s) are currently enabled! Please disable all lasers and try again", MuiMessageBoxPreset.Error);
                 return;
             } else if(ConnectedLasers.Any()) { 
@@ -523,8 +523,8 @@ namespace OpticalLaserControl
                 var lddBuffer = 4; // buffer for gridsplitter
                 // Each LDD row takes 40 px, plus 4 for the splitter, so 6 LDDs give 244. The fixed
                 // 164 fits four rows.
-                var lddBufferHeight = (DetailsController.Data.GetFinalStage().LDDs.Count * 40) + lddBuffer;
-                LDDWrapTable.Height = lddBufferHeight;
+                var lddFullHeight = (DetailsController.Data.GetFinalStage().LDDs.Count * 40) + lddBuffer;
+                LDDWrapTable.Height = lddFullHeight;
             } else {
                 LDDWrapTable.Height = 164;
             }
@@ -634,7 +634,7 @@ namespace OpticalLaserControl
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
             // OK disables every laser and lets the window close; Cancel keeps it open.
-            if (_anyLasersEnabled) {
+            if (AnyLasersEnabled) {
                 var result = MuiMessageBox.Show("One or more lasers are currently enabled.\nPlease disable them before exiting the software.\n\nClick OK to disable all lasers and exit the software.", "Lumetra Systems", MessageBoxButton.OKCancel, MuiMessageBoxImage.Error);
                 if (result == MessageBoxResult.OK) {
                     foreach (ControllerBase controller in ConnectedLasers) {
@@ -718,12 +718,12 @@ namespace OpticalLaserControl
 
         private void ResizeLDDGridThumb_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e) {
             var lddBuffer = 4; // buffer for gridsplitter
-            var lddBufferHeight = (DetailsController.Data.GetFinalStage().LDDs.Count * 40) + lddBuffer;
+            var lddFullHeight = (DetailsController.Data.GetFinalStage().LDDs.Count * 40) + lddBuffer;
             var newHeight = LDDWrapTable.ActualHeight + e.VerticalChange;
             
             // The height is held between 204 (40 + 80 + 80 + 4) and the full LDD height. When the
             // LDDs need less than 204, Math.Min wins: 3 LDDs give 124 and the panel stays at 124.
-            LDDWrapTable.Height = Math.Min(Math.Max(40 + 80 + 80 + lddBuffer, newHeight), lddBufferHeight);
+            LDDWrapTable.Height = Math.Min(Math.Max(40 + 80 + 80 + lddBuffer, newHeight), lddFullHeight);
         }
 
         private void ResizeLDDGridThumb_DragStarted(object sender, System.Windows.Controls.Primitives.DragStartedEventArgs e) {

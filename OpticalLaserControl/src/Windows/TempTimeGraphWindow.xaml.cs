@@ -90,8 +90,8 @@ namespace OpticalLaserControl.Windows
                 Position = AxisPosition.Bottom,
                 Key = "txAxis",
                 Title = "Time",
-                MajorGridlineStyle = (OxyPlot.LineStyle)11,
-                LabelFormatter=new Func<double,string>(Formatter)
+                MajorGridlineStyle = OxyPlot.LineStyle.Automatic,
+                LabelFormatter=Formatter
             });
             TempTimePlotModel.Axes.Add(new LinearAxis
             { 
@@ -156,17 +156,17 @@ namespace OpticalLaserControl.Windows
 
         private string Formatter(double d)
         {
-            int d_int = (int)d;
+            int index = (int)d;
             // X values are sample indices, so only whole, in-range ticks map to a stored time
             // string. A tick at 3 shows TimeReadings[3], while ticks at 2.5, -1 or past the last
             // sample show "-".
-            if (d_int >= TimeReadings.Count || d_int-d!=0 || d_int < 0)
+            if (index >= TimeReadings.Count || index-d!=0 || index < 0)
             {
                 return "-";
             }
             else
             {
-                return TimeReadings[d_int];
+                return TimeReadings[index];
             }
         }
 
